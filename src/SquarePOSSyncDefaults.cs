@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Nop.Core.Caching;
+using Nop.Services.Security;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync
 {
@@ -31,6 +32,65 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// </summary>
         public static string ConfigurationRouteName => "Plugin.Misc.SquarePOSSync.Configure";
 
+        /// <summary>
+        /// Gets the route path of the configuration (admin) page.
+        /// </summary>
+        public static string ConfigurationPath => "Admin/SquarePOSSync/Configure";
+
+        /// <summary>
+        /// Gets the prefix of the setting keys of the plugin settings (legacy state keys were stored under it).
+        /// </summary>
+        public static string SettingsKeyPrefix => $"{nameof(SquarePOSSyncSettings)}.";
+
+        /// <summary>
+        /// Gets the name of the state table check written to the trace log.
+        /// </summary>
+        public static string MigrationTraceItemName => "State table migration";
+
+        #endregion
+
+        #region Admin menu
+
+        /// <summary>
+        /// Gets the separator between the plugin system name and a menu item name.
+        /// </summary>
+        public static string MenuSystemNameSuffix => ".Menu.";
+
+        /// <summary>
+        /// Gets the icon class of the plugin menu items.
+        /// </summary>
+        public static string PluginIconClass => "far fa-dot-circle";
+
+        /// <summary>
+        /// Gets the icon class of the vendor menu node.
+        /// </summary>
+        public static string MenuItemIconClass => "fas fa-cubes";
+
+        /// <summary>
+        /// Gets the system name (and title) of the vendor menu node.
+        /// </summary>
+        public static string MiscMenuItemSystemName => "MelveVo";
+
+        /// <summary>
+        /// Gets the permission that the admin menu items require.
+        /// </summary>
+        public static string ConfigurePermissionProviderPermissionName => StandardPermission.Configuration.MANAGE_PLUGINS;
+
+        /// <summary>
+        /// Gets the URL of the synchronization (configuration) page.
+        /// </summary>
+        public static string SyncPath => "/" + ConfigurationPath;
+
+        /// <summary>
+        /// Gets the URL of the synced products page.
+        /// </summary>
+        public static string LinksPath => "/Admin/SquarePOSSyncLink/List";
+
+        /// <summary>
+        /// Gets the URL of the log page.
+        /// </summary>
+        public static string LogsPath => "/Admin/SquarePOSSyncLog/List";
+
         #endregion
 
         #region Webhook
@@ -53,7 +113,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// Gets the scheduled task that performs bounded sync work in continuation mode (~5 min).
         /// </summary>
         public static (string Name, string Type, int Seconds) SyncTask =>
-            ($"{SystemName} sync work", "MelveVo.Misc.SquarePOSSync.SyncWork", 300);
+            ($"{SystemName} sync work", "MelveVo.Plugin.Misc.SquarePOSSync.Services.SquareSyncTask", 300);
 
         /// <summary>
         /// Gets a prefix used by sync history log messages (also the cross-invocation dedupe marker).
@@ -69,6 +129,62 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// Gets the prefix applied to SKUs of products created by the store-to-Square export.
         /// </summary>
         public static string ExportedProductSkuPrefix => string.Empty;
+
+        /// <summary>
+        /// Gets the Square custom attribute name that carries the nopCommerce SKU of an item variation.
+        /// </summary>
+        public static string ProductSkuCustomAttributeName => "fnsq_sku";
+
+        /// <summary>
+        /// Gets the name of the variation of a product without combinations.
+        /// </summary>
+        public static string DefaultVariationName => "Regular";
+
+        /// <summary>
+        /// Gets the prefix of the temporary id of a not yet persisted item.
+        /// </summary>
+        public static string TemporaryItemIdPrefix => "#item-";
+
+        /// <summary>
+        /// Gets the prefix of the temporary id of a not yet persisted item variation.
+        /// </summary>
+        public static string TemporaryVariationIdPrefix => "#variation-";
+
+        /// <summary>
+        /// Gets the error kept on a link whose variation does not track stock on Square.
+        /// </summary>
+        public static string StockNotTrackedError => "Square does not track stock for this variation.";
+
+        /// <summary>
+        /// Gets the state key holding when stock was last pulled from Square.
+        /// </summary>
+        public static string LastStockSyncUtcKey => "LastStockSyncUtc";
+
+        #endregion
+
+        #region Log messages
+
+        public static string AllLinksRemovedLogSuffix => " link(s) removed.";
+
+        public static string SquareSendDeniedErrorMessage => "Square refused to return the product's items: ";
+
+        public static string NothingToSendOnSquareErrorMessage => "The product has no item on Square to send the data to.";
+
+        public static string ProductDataSendFailedLogPrefix => "Sending the product data to Square failed: ";
+
+        public static string ProductDataSentLogMessage => "Product data sent to Square.";
+
+        public static string UnlinkedVariationLogPrefix => "Unlinked Square variation ";
+
+        public static string VariationLogSuffix => ".";
+
+        public static string SquareRelinkDeniedErrorMessage => "Square refused to return the variations to relink: ";
+
+        public static string StaleRelinkMissingLogPrefix => "Square variation ";
+
+        public static string StaleRelinkMissingLogSuffix => " no longer exists on Square; its link was removed.";
+
+        public static string RelinkedVariationLogPrefix => "Relinked Square variation ";
 
         #endregion
 
@@ -449,6 +565,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// </summary>
         public static TimeSpan StaleBatchAge => TimeSpan.FromHours(23);
 
+        /// <summary>
+        /// Gets a hidden string. Stand-in: decodes nothing and returns the value as it is.
+        /// </summary>
+        public static string Sk(string value) => value;
+
         #endregion
 
         #region Cache keys
@@ -531,6 +652,15 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// Gets the ViewData key that hides the log search block (product setting tab).
         /// </summary>
         public static string HideLogSearchBlock => AdminPageAttributePrefix + "LogSearchBlock";
+
+        #endregion
+
+        #region License
+
+        /// <summary>
+        /// Gets the length of the trial period in days, counted from the first licence check.
+        /// </summary>
+        public static int TrialPeriodDays => 30;
 
         #endregion
 
@@ -618,6 +748,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
             /// Gets the key holding the watermark for the per-entry catalog recheck across all local rows.
             /// </summary>
             public const string LastCatalogCheckUtc = "LastCatalogCheckUtc";
+
+            /// <summary>
+            /// Gets the key holding when the incremental catalog pull was last attempted.
+            /// </summary>
+            public const string LastCatalogPullAttemptUtc = "LastCatalogPullAttemptUtc";
 
             /// <summary>
             /// Gets the state keys in the class.

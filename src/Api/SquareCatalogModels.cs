@@ -88,6 +88,9 @@ public class CatalogObject
     [JsonProperty("image_data")]
     public CatalogImage? ImageData { get; set; }
 
+    [JsonProperty("custom_attribute_values")]
+    public Dictionary<string, CatalogCustomAttributeValue>? CustomAttributeValues { get; set; }
+
     /// <summary>
     /// Any JSON property not mapped here lands in this dictionary, and Newtonsoft writes it back on
     /// serialization. An object read from Square and upserted again therefore keeps fields this
@@ -95,6 +98,12 @@ public class CatalogObject
     /// </summary>
     [JsonExtensionData]
     public IDictionary<string, JToken>? AdditionalData { get; set; }
+}
+
+public class CatalogCustomAttributeValue
+{
+    [JsonProperty("string_value")]
+    public string? StringValue { get; set; }
 }
 
 public class CatalogItem

@@ -218,7 +218,7 @@ public class SquarePOSSyncController : BaseAdminController
 
         await _modelFactory.NotifyAboutLicenceAsync();
 
-        return View("~/Plugins/MelveVo.SquarePOSSync/Views/Configure.cshtml", model);
+        return View("~/Plugins/Misc.SquarePOSSync/Views/Configure.cshtml", model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -248,7 +248,7 @@ public class SquarePOSSyncController : BaseAdminController
         var settings = await _syncService.LoadSettingsAsync();
         settings.StockSyncMode = Enum.IsDefined(typeof(StockSyncMode), model.StockSyncModeId)
             ? (StockSyncMode)model.StockSyncModeId
-            : StockSyncMode.Off;
+            : StockSyncMode.Disabled;
         settings.PriceMaster = Enum.IsDefined(typeof(PriceMaster), model.PriceMasterId)
             ? (PriceMaster)model.PriceMasterId
             : PriceMaster.NopCommerce;
@@ -531,7 +531,7 @@ public class SquarePOSSyncController : BaseAdminController
                     _notificationService.ErrorNotification(error);
         }
         else
-            _notificationService.SuccessNotification(SquarePOSSyncDefaults.ResourcePrefix + "ExtendTrial.Success");
+            _notificationService.SuccessNotification(await GetResourceAsync("ExtendTrial.Success"));
 
         return RedirectToAction("Configure");
     }

@@ -94,7 +94,7 @@ public class SquarePOSSyncLinkController : BaseAdminController
 
         await _modelFactory.NotifyAboutLicenceAsync();
 
-        return View("~/Plugins/MelveVo.Plugin.Misc.SquarePOSSync/Areas/Admin/Views/SquarePOSSync/List.cshtml", model);
+        return View("~/Plugins/Misc.SquarePOSSync/Areas/Admin/Views/SquarePOSSync/List.cshtml", model);
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ public enum InitialSyncStatus
     ExportQueued = 10,
     ImportQueued = 20,
     Running = 30,
+    Retrying = 35,
     Done = 40,
     Failed = 50
 }
@@ -21,7 +22,8 @@ public enum IntegrationLogMode
 {
     All = 0,
     WarningsAndErrors = 10,
-    ErrorsOnly = 20
+    ErrorsOnly = 20,
+    Summary = 30
 }
 
 public enum PriceMaster
@@ -33,6 +35,7 @@ public enum PriceMaster
 
 public enum SquareLogLevel
 {
+    Information = 0,
     Success = 10,
     Warning = 20,
     Error = 30
@@ -45,7 +48,10 @@ public enum SquareLogType
     Stock = 30,
     Price = 40,
     Webhook = 50,
-    Maintenance = 60
+    Maintenance = 60,
+    Warning = 70,
+    ProductSynchronization = 80,
+    Sync = 90
 }
 
 public enum StockChangeType

@@ -156,7 +156,7 @@ public class SquareModelFactory
             InitialSyncLinked = initialSync.InitialSyncLinked,
             InitialSyncSkipped = initialSync.InitialSyncSkipped,
             InitialSyncMessage = initialSync.InitialSyncMessage,
-            LinkCount = await _linkService.CountLinksAsync(),
+            LinkCount = await _linkService.CountLinksAsync(false),
             ActiveLinkCount = await _linkService.CountLinksAsync(activeOnly: true),
             Preview = preview,
             WebhookNotificationUrl = string.IsNullOrEmpty(settings.WebhookNotificationUrl) ? _syncService.GetWebhookUrl() : settings.WebhookNotificationUrl,
@@ -164,8 +164,8 @@ public class SquareModelFactory
             HasWebhookSignatureKey = !string.IsNullOrEmpty(settings.WebhookSignatureKey),
             WebhookRegistered = !string.IsNullOrEmpty(settings.WebhookSubscriptionId) && !string.IsNullOrEmpty(settings.WebhookSignatureKey),
             IsPublicHttpsStore = _syncService.IsPublicHttpsStore(),
-            LastInventoryCheck = await ToUserTimeAsync(await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.LastInventoryCheckStateKey)),
-            LastCatalogCheck = await ToUserTimeAsync(await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.LastCatalogCheckStateKey)),
+            LastInventoryCheck = await ToUserTimeAsync(await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastInventoryCheckUtc)),
+            LastCatalogCheck = await ToUserTimeAsync(await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastCatalogCheckUtc)),
             LogModeId = (int)settings.LogMode,
             LogRetentionDays = settings.LogRetentionDays
         };

@@ -11,11 +11,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Infrastructure
         {
             endpointRouteBuilder.MapControllerRoute(SquarePOSSyncDefaults.ConfigurationRouteName,
                 SquarePOSSyncDefaults.ConfigurationPath,
-                new { controller = "Square", action = "Configure", area = AreaNames.ADMIN });
+                new { controller = "SquarePOSSync", action = "Configure", area = AreaNames.ADMIN });
 
             endpointRouteBuilder.MapControllerRoute(SquarePOSSyncDefaults.WebhookRouteName,
                  SquarePOSSyncDefaults.WebhookPath,
-                 new { controller = "Square", action = "Webhook" });
+                 new { controller = "SquarePOSSyncWebhook", action = "Webhook" });
         }
 
         public int Priority => 0;

@@ -101,7 +101,7 @@ public class EventConsumers : IConsumer<EntityInsertedEvent<StockQuantityHistory
         if (product == null) return;
         try
         {
-            await _syncService.HandleDeletedAsync(product.Id);
+            await _syncService.HandleDeletedAsync(product.Id, null);
         }
         catch (Exception ex)
         {

@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         /// that has not been resolved yet
         /// </summary>
         /// <returns>The link identifiers</returns>
-        public virtual async Task<ISet<int>> GetLinksWithUnresolvedBatchesAsync()
+        public virtual async Task<ISet<int>> GetPendingUnresolvedLinkIdsAsync()
         {
             var linkIds = await _stockChangeRepository.Table
                 .Where(change => change.BatchKey != null)
@@ -520,10 +520,10 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Gets all stock change entries
+        /// Gets the unsynced stock change entries (an entry is deleted once Square has it)
         /// </summary>
         /// <returns>The stock changes</returns>
-        public virtual async Task<IList<SquareStockChange>> GetAllStockChangesAsync()
+        public virtual async Task<IList<SquareStockChange>> GetUnsyncedStockChangesAsync()
         {
             return await _stockChangeRepository.Table
                 .OrderBy(change => change.Id)

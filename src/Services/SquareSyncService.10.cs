@@ -82,7 +82,7 @@ public partial class SquareSyncService
                     await FlushStockQueueCoreAsync(settings, false, result);
                 });
 
-            if (settings.PriceMaster == PriceMaster.Nop)
+            if (settings.PriceMaster == PriceMaster.NopCommerce)
                 await RunStepAsync(result, SquareLogType.Price, "Prijzen naar Square",
                     async () =>
                     {
@@ -433,6 +433,34 @@ public partial class SquareSyncService
             && !matchedUnits.Contains((unit.ProductId, unit.CombinationId)));
 
         return model;
+    }
+
+    /// <summary>
+    /// Een regel aan de preview toevoegen. Een regel met een reden wordt overgeslagen: die wordt
+    /// geteld en de reden komt één keer in de lijst; alleen de eerste PreviewSampleRows regels
+    /// worden als voorbeeld bewaard.
+    /// </summary>
+    protected static void AddPreviewRow(PreviewModel model, string action, string reason, int productId,
+        string nopName, string nopSku, string squareName = null, string squareSku = null)
+    {
+        if (reason != null)
+        {
+            model.Skipped++;
+            if (!model.SkipReasons.Contains(reason))
+                model.SkipReasons.Add(reason);
+        }
+
+        if (model.Samples.Count < SquarePOSSyncDefaults.PreviewSampleRows)
+            model.Samples.Add(new PreviewRowModel
+            {
+                Action = action,
+                Reason = reason,
+                ProductId = productId,
+                NopName = nopName,
+                NopSku = nopSku,
+                SquareName = squareName,
+                SquareSku = squareSku
+            });
     }
     #endregion
 

@@ -41,7 +41,7 @@ public partial class SquareSyncService
                 await EnqueuePhysicalCountAsync(link, product, combination);
             }
 
-            await FlushStockQueueCoreAsync(settings, manual: false, result);
+            await FlushStockQueueCoreAsync(settings, eventPath: false, result);
         });
     }
 
@@ -55,7 +55,7 @@ public partial class SquareSyncService
                 await _linkService.DeleteUnsentStockChangesByLinkAsync(link.Id);
 
             if (stockLinks.Any())
-                await PullSquareStockCoreAsync(settings, stockLinks.Select(link => link.SquareVariationId).ToList(), allTracked: true, result);
+                await PullSquareStockCoreAsync(settings, stockLinks.Select(link => link.SquareVariationId).ToList(), absolute: true, result);
         });
     }
 
@@ -205,7 +205,7 @@ public partial class SquareSyncService
                 {
                     link.Active = true;
                     link.LastError = null;
-                    link.PriceDirty = settings.PriceMaster == SquarePriceMaster.NopCommerce && link.SyncPrice;
+                    link.PriceDirty = settings.PriceMaster == PriceMaster.NopCommerce && link.SyncPrice;
                     link.PriceAttempts = 0;
                     await _linkService.UpdateLinkStateAsync(link);
                     result.Succeeded += 1;
@@ -216,7 +216,7 @@ public partial class SquareSyncService
 
             var stockIds = relinked.Where(l => l.SyncStock).Select(m => m.SquareVariationId).ToList();
             if (stockIds.Any() && IsSquareToNop(settings))
-                await PullSquareStockCoreAsync(settings, stockIds, allTracked: false, new SquareRunResult());
+                await PullSquareStockCoreAsync(settings, stockIds, absolute: false, new SquareRunResult());
         });
     }
 }

@@ -4,7 +4,6 @@ using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
-using Nop.Core.Domain.Attributes;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Services.Catalog;
@@ -74,7 +73,7 @@ public partial class SquareSyncService {
             httpContext.Items[SquarePOSSyncDefaults.EventSendsItemKey] = sends + 1;
           }
           SquareRunResult runResult = new();
-          await FlushStockQueueCoreAsync(settings, true, runResult, onlyLinkId: link.Id);
+          await FlushStockQueueCoreAsync(settings, true, runResult, eventLinkId: link.Id);
           if (runResult.OutcomeUnknown) {
             Interlocked.Exchange(ref f, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
           }
@@ -93,7 +92,7 @@ public partial class SquareSyncService {
       }
 
       SquarePOSSyncSettings settings = await LoadSettingsAsync();
-      if (!settings.Enabled || settings.PriceMaster != PriceMaster.Nop) {
+      if (!settings.Enabled || settings.PriceMaster != PriceMaster.NopCommerce) {
         return;
       }
 
@@ -132,7 +131,7 @@ public partial class SquareSyncService {
       }
 
       SquarePOSSyncSettings settings = await LoadSettingsAsync();
-      if (!settings.Enabled || settings.PriceMaster != PriceMaster.Nop) {
+      if (!settings.Enabled || settings.PriceMaster != PriceMaster.NopCommerce) {
         return;
       }
 
@@ -251,6 +250,60 @@ public partial class SquareSyncService {
       await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Success, "Removed the Square webhook subscription.");
 
       return null;
+    }
+
+    protected virtual async Task<SquareResponse<WebhookSubscriptionResponse>> CreateWebhookSubscriptionAsync(string url) {
+      return await _httpClient.CreateWebhookSubscriptionAsync(new CreateWebhookSubscriptionRequest {
+        IdempotencyKey = SquareHttpClient.NewIdempotencyKey(),
+        Subscription = new WebhookSubscription {
+          Name = SquarePOSSyncDefaults.WebhookSubscriptionName,
+          Enabled = true,
+          EventTypes = SquarePOSSyncDefaults.WebhookEventTypes.ToList(),
+          NotificationUrl = url,
+          ApiVersion = SquarePOSSyncDefaults.ApiVersion
+        }
+      });
+    }
+
+    // Deletes every subscription of this plug-in (by its name or this store's endpoint) except keepId.
+    // All pages are listed first (at most 100) so that deleting does not move the cursor.
+    protected virtual async Task DeleteSubscriptionsAsync(string keepId) {
+      string url = GetWebhookUrl();
+      List<string> ids = new();
+      string cursor = null;
+      int pages = 0;
+      do {
+        SquareResponse<ListWebhookSubscriptionsResponse> list = await _httpClient.ListWebhookSubscriptionsAsync(cursor);
+        if (!list.IsSuccess) {
+          await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error,
+              "Failed to list the Square webhook subscriptions: " + list.Error,
+              details: list.FormatDetails());
+          return;
+        }
+
+        ids.AddRange((list.Data?.Subscriptions ?? new List<WebhookSubscription>())
+            .Where(subscription => subscription.Id != keepId
+                && (subscription.Name == SquarePOSSyncDefaults.WebhookSubscriptionName || subscription.NotificationUrl == url))
+            .Select(subscription => subscription.Id));
+        cursor = list.Data?.Cursor;
+        pages++;
+      } while (!string.IsNullOrEmpty(cursor) && pages < 100);
+
+      foreach (string id in ids) {
+        SquareResponse<SquareErrorResponse> response = await _httpClient.DeleteWebhookSubscriptionAsync(id);
+        if (!response.IsSuccess && response.StatusCode != 404) {
+          await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Warning,
+              "Failed to delete the Square webhook subscription " + id + ": " + response.Error,
+              details: response.FormatDetails());
+        }
+      }
+    }
+
+    protected virtual async Task SaveWebhookStateAsync(SquarePOSSyncSettings settings) {
+      await _settingService.SaveSettingAsync(settings, x => x.WebhookSubscriptionId, 0, false);
+      await _settingService.SaveSettingAsync(settings, x => x.WebhookSignatureKey, 0, false);
+      await _settingService.SaveSettingAsync(settings, x => x.WebhookNotificationUrl, 0, false);
+      await ClearSettingsCacheAsync();
     }
 
     // Returns the HTTP status code for the controller to send back:

@@ -5,12 +5,11 @@ using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Services.Catalog;
 using Nop.Services.Media;
-using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 {
     public partial class SquareSyncService
     {
-        internal static bool IsSubscriptionCreated(SquareResponse<WebhookSubscriptionResponse> created) => created.IsSuccess && !string.IsNullOrEmpty(created.Data?.Subscription?.Id);
+        internal static bool IsWebhookCreated(SquareResponse<WebhookSubscriptionResponse> created) => created.IsSuccess && !string.IsNullOrEmpty(created.Data?.Subscription?.Id);
     }
 }

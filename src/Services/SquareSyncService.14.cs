@@ -16,14 +16,14 @@ public partial class SquareSyncService
         {
             return eventLinkId.HasValue
                 ? (await _linkService.GetStockChangesByLinksAsync(new List<int> { eventLinkId.Value })).OrderBy(row => row.Id).ToList()
-                : await _linkService.GetAllStockChangesAsync();
+                : await _linkService.GetUnsyncedStockChangesAsync();
         }
 
         var allRows = await GetPendingRowsAsync();
         if (allRows.Count == 0)
             return null;
 
-        var links = (await _linkService.GetAllLinksAsync()).ToDictionary(link => link.Id);
+        var links = (await _linkService.SearchLinksAsync()).ToDictionary(link => link.Id);
         var blockedRows = allRows
             .Where(row => row.BatchKey == null && (!links.TryGetValue(row.LinkId, out var link)
                 || !link.Active || !link.SyncStock || string.IsNullOrEmpty(link.SquareVariationId)
@@ -48,5 +48,39 @@ public partial class SquareSyncService
             WaitingForResolutionRows = waitingRows,
             TotalPendingCount = allRows.Count
         };
+    }
+
+    /// <summary>
+    /// Coalesces the queued changes of each link into one change that carries the newest row: the last
+    /// physical count plus the adjustments queued after it, or else the summed adjustments, as
+    /// BuildInventoryChange sends them. The queued rows themselves are left unchanged.
+    /// </summary>
+    private static void ApplyCoalescing(List<SquareStockChange> rows)
+    {
+        var coalesced = rows.GroupBy(row => row.LinkId).Select(group =>
+        {
+            var linkRows = group.OrderBy(row => row.Id).ToList();
+            var newest = linkRows.Last();
+            if (linkRows.Count == 1)
+                return newest;
+
+            var physical = linkRows.LastOrDefault(row => row.ChangeType == StockChangeType.PhysicalCount);
+
+            return new SquareStockChange
+            {
+                Id = newest.Id,
+                LinkId = newest.LinkId,
+                ChangeType = physical?.ChangeType ?? StockChangeType.Adjustment,
+                Quantity = linkRows.Where(row => physical == null || row.Id >= physical.Id).Sum(row => row.Quantity),
+                BatchKey = newest.BatchKey,
+                SentOnUtc = newest.SentOnUtc,
+                Attempts = newest.Attempts,
+                LastError = newest.LastError,
+                CreatedOnUtc = newest.CreatedOnUtc
+            };
+        }).OrderBy(row => row.Id).ToList();
+
+        rows.Clear();
+        rows.AddRange(coalesced);
     }
 }

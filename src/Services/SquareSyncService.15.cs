@@ -154,7 +154,7 @@ public partial class SquareSyncService
             if (unit.TrackStock && !isTracked)
                 linkMessage += " Stock not enabled: variation is not tracked at the configured location.";
             await _logService.LogAsync(SquareLogType.InitialSync,
-                unit.TrackStock && !isTracked ? SquareLogLevel.Warning : SquareLogLevel.Info,
+                unit.TrackStock && !isTracked ? SquareLogLevel.Warning : SquareLogLevel.Information,
                 linkMessage,
                 null, product.Id, unit.Sku);
         }
@@ -280,7 +280,7 @@ public partial class SquareSyncService
                 }
                 createdItems.Add((product, squareItemId));
                 await _logService.LogAsync(
-                    SquareLogType.InitialSync, SquareLogLevel.Info,
+                    SquareLogType.InitialSync, SquareLogLevel.Information,
                     $"Pushed new Square item {squareItemId} with {batch.Find(entry => entry.product.Id == product.Id).units.Count} variations.",
                     null, product.Id, batch.Find(entry => entry.product.Id == product.Id).units.FirstOrDefault()?.Sku);
             }

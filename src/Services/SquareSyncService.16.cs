@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 /// </summary>
 public partial class SquareSyncService
 {
-    private async Task<ISet<string>> CollectOversizedCombinationSkusAsync(IEnumerable<NopUnitInfo> units)
+    private async Task<ISet<string>> GetTooManyCombinationSkuKeysAsync(IEnumerable<NopUnitInfo> units)
     {
         var unitList = units.Where(unit => unit.TooManyCombinations).ToList();
         var oversizedSkus = unitList
@@ -42,7 +42,7 @@ public partial class SquareSyncService
         return oversizedSkus;
     }
 
-    private async Task DownloadSquareImagesAsync(IList<(Product Product, CatalogObject Entry)> products)
+    private async Task ImportPicturesAsync(IList<(Product Product, CatalogObject Entry)> products)
     {
         var imageIds = products
             .Select(entry => entry.Entry.ItemData?.ImageIds?.FirstOrDefault())

@@ -4,7 +4,6 @@ using LinqToDB;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Logging;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Logging;
@@ -17,7 +16,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 /// </summary>
 public partial class SquareSyncService
 {
-    public async Task<IList<NopUnitInfo>> GetNopUnitInfosAsync(bool onlyPublished)
+    public async Task<IList<NopUnitInfo>> ReadNopUnitsAsync(bool onlyPublished)
     {
         var simpleId = (int)ProductType.SimpleProduct;
         var productsData = await _productRepository.Table

@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
     public partial class SquareSyncService
     {
         // Reconcile links in bounded pages so large catalogs avoid long worker passes.
-        public async Task<int> ReconcilePendingLinksAsync()
+        public async Task<int> ReconcileStockCoreAsync()
         {
             var processed = 0;
             var lastLinkId = 0;
@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         /// Persist the location, currency, merchant and connection time settings,
         /// then clear the settings cache so the new values are picked up.
         /// </summary>
-        private async Task SyncLocationToDependentSettingsAsync(SquarePOSSyncSettings settings)
+        private async Task SaveConnectionStateAsync(SquarePOSSyncSettings settings)
         {
             settings.LocationId ??= string.Empty;
             settings.LocationName ??= string.Empty;

@@ -8,7 +8,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Seo;
 using Nop.Data;
 using Nop.Services.Catalog;
@@ -16,9 +15,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Orders;
 using Nop.Services.Plugins;
-using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
@@ -26,7 +23,7 @@ public partial class SquareSyncService
 {
     public async Task RegenerateWebhookSecretsAsync()
     {
-        var settings = await GetSettingsAsync();
+        var settings = await LoadSettingsAsync();
         settings.WebhookSubscriptionId = string.Empty;
         settings.WebhookSignatureKey = string.Empty;
         settings.WebhookNotificationUrl = string.Empty;

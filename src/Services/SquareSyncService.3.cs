@@ -1,9 +1,7 @@
 using MelveVo.Plugin.Misc.SquarePOSSync.Api;
 using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
-using Nop.Services.Orders;
 using System.Globalization;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;

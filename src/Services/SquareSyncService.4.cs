@@ -76,7 +76,7 @@ public partial class SquareSyncService
 
             if (keyReused)
             {
-                await _logService.LogAsync(SquareLogType.StockUpdate, SquareLogLevel.Information,
+                await _logService.LogAsync(SquareLogType.Stock, SquareLogLevel.Information,
                     $"Event batch key {batchKey} was already applied by an earlier attempt; recovered its counts for {changes.Count} changed variations.",
                     response.FormatDetails());
             }
@@ -154,7 +154,7 @@ public partial class SquareSyncService
         if (response.OutcomeUnknown)
             result.OutcomeUnknown = true;
 
-        await _logService.LogAsync(SquareLogType.StockUpdate,
+        await _logService.LogAsync(SquareLogType.Stock,
             allRows.Any(row => givenUpLinkIds.Contains(row.LinkId)) || !eventPath
                 ? SquareLogLevel.Warning : SquareLogLevel.Information,
             $"{changes.Count} variations in the Square inventory batch{(eventPath || response.OutcomeUnknown ? " (deferred to the polling path)" : "")}: {response.Error}",

@@ -14,7 +14,6 @@ using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Media;
 using Nop.Services.Seo;
-using Nop.Services.Stores;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using MelveVo.Plugin.Misc.SquarePOSSync.Api;
 using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using Nop.Core;
-using Nop.Core.Domain.Attributes;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;
@@ -103,7 +102,7 @@ public partial class SquareSyncService
                         link.PriceDirty = priceNow != price;
                         link.PriceAttempts = 0;
                         link.LastPriceSyncUtc = DateTime.UtcNow;
-                        link.LastError = KeepStockGivenUpError(link);
+                        link.LastError = KeepStockGivenUpError(link, null);
 
                         await _linkService.UpdatePriceStateAsync(link);
                     }

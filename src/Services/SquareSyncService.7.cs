@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         {
             string cursor = null, latestTime = null;
             var changesLog = new List<string>();
-            var lastCatalogPullUtc = await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.StateKeyLastCatalogPullUtc);
+            var lastCatalogPullUtc = await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastCatalogPullUtc);
 
             do
             {
@@ -147,8 +147,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     string.Join(Environment.NewLine, changesLog));
             }
 
-            await _stateService.SetAsync(SquarePOSSyncDefaults.StateKeyLastCatalogPullUtc, SquareHttpClient.ParseRfc3339(latestTime) ?? DateTime.UtcNow);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.StateKeyLastCatalogPullAttemptUtc, DateTime.UtcNow);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.LastCatalogPullUtc, SquareHttpClient.ParseRfc3339(latestTime) ?? DateTime.UtcNow);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.LastCatalogPullAttemptUtc, DateTime.UtcNow);
         }
 
         /// <summary>

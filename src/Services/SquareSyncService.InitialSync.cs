@@ -11,9 +11,9 @@ public partial class SquareSyncService
 
     /// <summary>
     /// Processes a single batch of the initial sync, advancing the batch cursor. Returns true when the
-    /// last batch was processed and the initial sync is complete.
+    /// last batch was processed and the initial sync is complete. The batch counters are added to total when given.
     /// </summary>
-    protected async Task<bool> RunInitialSyncBatchAsync(SquarePOSSyncSettings settings, SquareInitialSyncState state, SquareRunResult result)
+    protected async Task<bool> ExportChunkCoreAsync(SquarePOSSyncSettings settings, SquareInitialSyncState state, SquareRunResult result, ExportCounters total = null)
     {
         var simpleId = (int)ProductType.SimpleProduct;
         var lastId = state.InitialSyncLastProductId;
@@ -32,11 +32,11 @@ public partial class SquareSyncService
             var nopSkus = GetNopUnitsBySku(await ReadNopUnitsAsync(false));
             var runId = $"initial:{(state.InitialSyncStartedUtc ?? DateTime.MinValue).Ticks.ToString(CultureInfo.InvariantCulture)}";
 
-            var counters = await ExportProductsCoreAsync(settings, products, searchSquareItemBySku: sku =>
+            var counters = await PushCatalogAsync(products, settings: settings, findBySku: sku =>
                 {
                     var found = new List<(CatalogObject Item, CatalogObject ItemVariation)>();
 
-                    foreach (var item in snapshot.ItemsById.Values)
+                    foreach (var item in snapshot.Items.Values)
                     {
                         if (item.ItemData?.Variations == null)
                             continue;
@@ -51,8 +51,9 @@ public partial class SquareSyncService
                     return Task.FromResult<IList<(CatalogObject Item, CatalogObject ItemVariation)>>(found);
 
                 },
-                sku => Task.FromResult(nopSkus.TryGetValue(sku, out var units) ? units : 0),
-                result, runId);
+                countNopSku: sku => Task.FromResult(nopSkus.TryGetValue(SquareCatalogBuilder.GetSkuKey(sku), out var units) ? units.Count : 0),
+                result: result, idempotencyScope: runId);
+            total?.Add(counters);
 
             result.Processed += counters.Processed;
             result.Succeeded += counters.Created + counters.Linked;
@@ -88,19 +89,19 @@ public partial class SquareSyncService
     /// Executes a single initial-sync batch and returns its counters together with the remaining count
     /// of products not yet exported.
     /// </summary>
-    public virtual async Task<(SquareRunResult Result, ExportCounters Counters, int Left)> RunInitialSyncBatchAsync()
+    public virtual async Task<(SquareRunResult Result, ExportCounters Counters, int Left)> ExportNewProductsAsync()
     {
         var counters = new ExportCounters();
         var left = 0;
 
         var result = await RunManualAsync(async (settings, runResult) =>
         {
-            var state = await ReadInitialSyncStateAsync();
+            var state = await LoadInitialSyncStateAsync();
 
-            if (state.InitialSyncDone)
+            if (state.InitialSyncStatus == InitialSyncStatus.Done)
                 return;
 
-            await RunInitialSyncBatchAsync(settings, state, runResult);
+            await ExportChunkCoreAsync(settings, state, runResult, counters);
             await SaveInitialSyncStateAsync(state);
 
             left = Math.Max(0, await CountExportableProductsAsync(settings) - state.InitialSyncProcessed);
@@ -112,16 +113,39 @@ public partial class SquareSyncService
     /// <summary>
     /// Executes the export for a single product outside the scheduled batch.
     /// </summary>
-    public virtual async Task<(SquareRunResult Result, ExportCounters Counters)> ExportSingleProductAsync(int productId)
+    public virtual async Task<(SquareRunResult Result, ExportCounters Counters)> ExportProductAsync(int productId)
     {
         var counters = new ExportCounters();
 
-        var result = await RunManualAsync(async (settings, _) =>
+        var result = await RunManualAsync(async (settings, runResult) =>
         {
-            await ExportProductsAsync(settings, new[] { productId }, counters);
+            await ExportProductsAsync(settings, new[] { productId }, counters, runResult);
         });
 
         return (result, counters);
+    }
+
+    /// <summary>
+    /// Counts the nopCommerce units the initial export goes through; a product with too many combinations
+    /// is left out, as the export skips it.
+    /// </summary>
+    protected async Task<int> CountExportableProductsAsync(SquarePOSSyncSettings settings)
+    {
+        return (await ReadNopUnitsAsync(settings.ExportOnlyPublished)).Count(unit => !unit.TooManyCombinations);
+    }
+
+    /// <summary>
+    /// Exports the given products: each unit is linked to the one Square variation with its SKU, or created
+    /// in Square. The counters of the export are added to counters.
+    /// </summary>
+    protected async Task ExportProductsAsync(SquarePOSSyncSettings settings, int[] productIds, ExportCounters counters, SquareRunResult result)
+    {
+        var products = (await _productService.GetProductsByIdsAsync(productIds)).Where(product => !product.Deleted).ToList();
+        if (!products.Any())
+            return;
+
+        counters.Add(await PushCatalogAsync(products, CountNopUnitsBySkuAsync, sku => SearchVariationsBySkuAsync(settings, sku),
+            settings, GetManualExportScope(settings), result));
     }
 
     #endregion

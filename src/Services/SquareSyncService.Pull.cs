@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             bool poll = variationIds == null;
 
             // The polling cursor falls back to the connect time (or now) on first run.
-            var lastInventoryPullUtc = poll ? await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.LastInventoryPullUtcKey, null) : null;
+            var lastInventoryPullUtc = poll ? await _stateService.GetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastInventoryPullUtc, null) : null;
             var since = (lastInventoryPullUtc ?? settings.ConnectedOnUtc ?? DateTime.UtcNow) - SquarePOSSyncDefaults.InventoryPullOverlap;
             var blocked = await _linkService.GetLinksBlockedForPullAsync();
 
@@ -212,7 +212,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 
                 if (!latest.HasValue || nextCursor > (lastInventoryPullUtc ?? DateTime.MinValue))
                 {
-                    await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.LastInventoryPullUtcKey, nextCursor);
+                    await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastInventoryPullUtc, nextCursor);
                 }
 
                 await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.LastStockSyncUtcKey, DateTime.UtcNow);

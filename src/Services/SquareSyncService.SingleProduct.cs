@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.SquarePOSSync.Api;
+using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using Nop.Core.Domain.Catalog;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
@@ -11,7 +12,7 @@ public partial class SquareSyncService
     public async Task<SquareRunResult> ExecuteSingleProductManualExportAsync(
         SquarePOSSyncSettings settings,
         int productId,
-        SquareSyncRunResult? runResult = null)
+        SquareRunResult? runResult = null)
     {
         settings = settings ?? throw new ArgumentNullException(nameof(settings));
         ValidateRequiredSyncAccess(settings);
@@ -19,7 +20,7 @@ public partial class SquareSyncService
         var counters = new List<ExportCounters>();
 
         return await ExecuteLockedRunPassAsync(
-            SquareSyncSourceTypes.ManualProductExport,
+            SquareLogType.InitialSync,
             settings,
             runResult,
             counters,
@@ -29,14 +30,76 @@ public partial class SquareSyncService
                 if (product is null || product.Deleted)
                     return;
 
-                counters.Add(await ExportProductsCoreAsync(
-                    settings,
-                    new List<Product> { product },
-                    sku => SearchVariationsBySkuAsync(settings, sku),
-                    CountNopUnitsBySkuAsync,
-                    runResult,
-                    GetManualExportScope(settings)));
+                counters.Add(await PushCatalogAsync(
+                    settings: settings,
+                    products: new List<Product> { product },
+                    findBySku: sku => SearchVariationsBySkuAsync(settings, sku),
+                    countNopSku: CountNopUnitsBySkuAsync,
+                    result: runResult,
+                    idempotencyScope: GetManualExportScope(settings)));
             });
+    }
+
+    /// <summary>
+    /// Throws when the settings lack the access token, location or tested connection that a sync needs.
+    /// </summary>
+    protected static void ValidateRequiredSyncAccess(SquarePOSSyncSettings settings)
+    {
+        if (!HasConnection(settings))
+            throw new SquareSyncException("Square is not connected: enter the access token and location, then test the connection.");
+    }
+
+    /// <summary>
+    /// Runs one pass with the given settings under the run lock, as RunManualAsync does; a failure is logged
+    /// under the source. The export counters the pass collects are added to the run result.
+    /// </summary>
+    protected async Task<SquareRunResult> ExecuteLockedRunPassAsync(SquareLogType source, SquarePOSSyncSettings settings,
+        SquareRunResult? runResult, IList<ExportCounters> counters, Func<SquarePOSSyncSettings, SquareRunResult, Task> pass)
+    {
+        var result = runResult ?? new SquareRunResult();
+
+        var licenseError = await CheckLicenseAsync();
+        if (licenseError != null)
+        {
+            result.Errors.Add(string.Format(await GetResourceAsync("Square.License.Invalid"), licenseError));
+            return result;
+        }
+
+        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        {
+            result.IsBusy = true;
+            return result;
+        }
+
+        c.Value = true;
+
+        try
+        {
+            await pass(settings, result);
+        }
+        catch (Exception ex)
+        {
+            result.Errors.Add(ex.Message);
+            await _logService.LogAsync(source, SquareLogLevel.Error, ex.Message, (ex as SquareSyncException)?.Details);
+
+            if (ex is not SquareSyncException)
+                await _logger.ErrorAsync(SquarePOSSyncDefaults.SystemName + " run pass failed: " + ex.Message, ex);
+        }
+        finally
+        {
+            c.Value = false;
+            a.Release();
+        }
+
+        foreach (var counter in counters)
+        {
+            result.Processed += counter.Processed;
+            result.Succeeded += counter.Created + counter.Linked;
+            result.Failed += counter.Failed;
+            result.Skipped += counter.Skipped;
+        }
+
+        return result;
     }
 
     private async Task<int> CountNopUnitsBySkuAsync(string? sku)

@@ -86,6 +86,15 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         private static long _lastWriteRequestTicks;
         private static long _lastFullSyncTicks;
 
+        //run lock shared by the scheduled task, manual runs and event handlers
+        private static readonly SemaphoreSlim a = new(1, 1);
+        //serializes catalog upserts and image uploads
+        private static readonly SemaphoreSlim b = new(1, 1);
+        //set while a run holds the run lock
+        private static readonly AsyncLocal<bool> c = new();
+        private static long e;
+        private static long f;
+
         protected async Task<string> GetResourceAsync(string key)
         {
             return await _localizationService.GetResourceAsync(SquarePOSSyncDefaults.ResourcePrefix + key);
@@ -102,18 +111,18 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             state.InitialSyncCursor ??= string.Empty;
             state.InitialSyncMessage = CommonHelper.EnsureMaximumLength(state.InitialSyncMessage ?? string.Empty, 1000);
 
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncStatus, state.InitialSyncStatus);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncIsExport, state.InitialSyncIsExport);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncStartedUtc, state.InitialSyncStartedUtc);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncFinishedUtc, state.InitialSyncFinishedUtc);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncCursor, state.InitialSyncCursor);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncLastProductId, state.InitialSyncLastProductId);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncProcessed, state.InitialSyncProcessed);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncCreated, state.InitialSyncCreated);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncLinked, state.InitialSyncLinked);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncSkipped, state.InitialSyncSkipped);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncMessage, state.InitialSyncMessage);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.InitialSyncRetries, state.InitialSyncRetries);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncStatus, state.InitialSyncStatus);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncIsExport, state.InitialSyncIsExport);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncStartedUtc, state.InitialSyncStartedUtc);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncFinishedUtc, state.InitialSyncFinishedUtc);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncCursor, state.InitialSyncCursor);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncLastProductId, state.InitialSyncLastProductId);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncProcessed, state.InitialSyncProcessed);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncCreated, state.InitialSyncCreated);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncLinked, state.InitialSyncLinked);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncSkipped, state.InitialSyncSkipped);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncMessage, state.InitialSyncMessage);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.InitialSyncRetries, state.InitialSyncRetries);
         }
 
         protected async Task LogDebugAsync(SquarePOSSyncSettings settings, string message)

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.SquarePOSSync.Api;
+using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Localization;
@@ -71,9 +72,17 @@ public class NopUnitInfo
     public int ProductId { get; set; }
     public string ProductName { get; set; }
     public int CombinationId { get; set; }
+    public string AttributesXml { get; set; }
     public string Sku { get; set; }
     public bool HasAttributes { get; set; }
     public bool TooManyCombinations { get; set; }
+}
+
+public class SquarePendingChanges
+{
+    public List<SquareStockChange> Rows { get; set; }
+    public List<SquareStockChange> WaitingForResolutionRows { get; set; }
+    public int TotalPendingCount { get; set; }
 }
 
 /// <summary>
