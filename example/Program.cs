@@ -6,7 +6,9 @@ using Square.Stub;
 
 var app = NopHost.Build(args, typeof(SquarePOSSyncPlugin).Assembly);
 
-var square = SquareStub.Build(app.Configuration["Square:ProxyUrl"], app.Configuration);
+// a copy: the stand-in's builder writes its own "urls" into the configuration it is given
+var square = SquareStub.Build(app.Configuration["Square:ProxyUrl"],
+    new ConfigurationBuilder().AddInMemoryCollection(app.Configuration.AsEnumerable()).Build());
 var licenseServer = LicenseServerStub.Build(app.Configuration["SquarePOSSync:LicenseServerUrl"]);
 await square.StartAsync();
 await licenseServer.StartAsync();

@@ -35,7 +35,7 @@ public enum PriceMaster
 
 public enum SquareLogLevel
 {
-    Information = 0,
+    Information = 5,
     Success = 10,
     Warning = 20,
     Error = 30

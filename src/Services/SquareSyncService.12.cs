@@ -11,13 +11,11 @@ using Nop.Services.Catalog;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
 public partial class SquareSyncService {
-    private static readonly SemaphoreSlim _useLock = new(1, 1);
     private static readonly SemaphoreSlim _webhookLock = new(1, 1);
-    private static readonly AsyncLocal<bool> _reentrant = new();
     private static readonly ConcurrentDictionary<string, DateTime> _webhookEventIds = new(StringComparer.Ordinal);
 
     public virtual async Task HandleStockChangeAsync(int productId, int combinationId) {
-      if (_reentrant.Value) {
+      if (c.Value) {
         return;
       }
 
@@ -50,12 +48,12 @@ public partial class SquareSyncService {
         return;
       }
 
-      if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
+      if (!await a.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
         Interlocked.Exchange(ref f, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
         return;
       }
 
-      _reentrant.Value = true;
+      c.Value = true;
       try {
         link = await _linkService.GetLinkByIdAsync(link.Id);
         if (link == null || !link.Active || !link.SyncStock) {
@@ -79,8 +77,8 @@ public partial class SquareSyncService {
           }
         }
       } finally {
-        _reentrant.Value = false;
-        _useLock.Release();
+        c.Value = false;
+        a.Release();
       }
     }
 
@@ -360,11 +358,11 @@ public partial class SquareSyncService {
           return StatusCodes.Status200OK;
         }
 
-        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await a.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK; // another drain is running and will cover this change
         }
 
-        _reentrant.Value = true;
+        c.Value = true;
         try {
           try {
             await PullSquareStockCoreAsync(settings, ids, false, new SquareRunResult());
@@ -372,15 +370,15 @@ public partial class SquareSyncService {
             await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error, "Pulling stock after a Square webhook failed: " + exception.Message, ((exception as SquareSyncException)?.Details));
           }
         } finally {
-          _reentrant.Value = false;
-          _useLock.Release();
+          c.Value = false;
+          a.Release();
         }
       } else if (webhookEvent.Type == SquarePOSSyncDefaults.WebhookEventCatalog && settings.PriceMaster == PriceMaster.Square) {
-        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await a.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK;
         }
 
-        _reentrant.Value = true;
+        c.Value = true;
         try {
           try {
             await PullSquareCatalogCoreAsync(settings, new SquareRunResult());
@@ -388,8 +386,8 @@ public partial class SquareSyncService {
             await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error, "Pulling prices after a Square webhook failed: " + exception.Message, ((exception as SquareSyncException)?.Details));
           }
         } finally {
-          _reentrant.Value = false;
-          _useLock.Release();
+          c.Value = false;
+          a.Release();
         }
       }
 

@@ -49,7 +49,7 @@ public partial class SquareSyncService
                 continue;
             }
 
-            nopUnits.AddRange(combinations.Select(combination => new NopUnitInfo { ProductId = product.Id, ProductName = product.Name, AttributesXml = combination.AttributesXml, Sku = combination.Sku?.Trim() }));
+            nopUnits.AddRange(combinations.Select(combination => new NopUnitInfo { ProductId = product.Id, ProductName = product.Name, CombinationId = combination.Id, AttributesXml = combination.AttributesXml, Sku = combination.Sku?.Trim(), HasAttributes = !string.IsNullOrEmpty(combination.AttributesXml) }));
         }
 
         return nopUnits;

@@ -21,7 +21,7 @@ public partial class SquareSyncService
     protected async Task RunInitialSyncChunkCoreAsync(SquarePOSSyncSettings settings, SquareRunResult result)
     {
         var status = await _stateService.GetAsync(ProtectedStrings.Get("", 60319), InitialSyncStatus.None);
-        if (status is not (InitialSyncStatus.ExportQueued or InitialSyncStatus.ImportQueued or InitialSyncStatus.Running))
+        if (status is not (InitialSyncStatus.ExportQueued or InitialSyncStatus.ImportQueued or InitialSyncStatus.Running or InitialSyncStatus.Retrying))
         {
             return;
         }
@@ -137,7 +137,7 @@ public partial class SquareSyncService
             root += ProtectedStrings.Get("", 59080);
         }
 
-        return root + SquarePOSSyncDefaults.WebhookPath;
+        return root.TrimEnd('/') + SquarePOSSyncDefaults.WebhookPath;
     }
 
     /// <summary>

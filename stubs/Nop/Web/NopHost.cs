@@ -27,7 +27,7 @@ namespace Nop.Web;
 /// </summary>
 public static class NopHost
 {
-    private static readonly SemaphoreSlim _taskLock = new(1, 1);
+    private static readonly SemaphoreSlim _lock = new(1, 1);
 
     /// <summary>
     /// Builds the host: Kestrel on configuration "Urls" (else http://127.0.0.1:0), SQLite from "ConnectionStrings:Nop"
@@ -71,9 +71,12 @@ public static class NopHost
                 mvc.PartManager.ApplicationParts.Add(part);
         }
 
+        // a plug-in's consumers handle events only while it is installed
         foreach (var type in new[] { hostAssembly, pluginAssembly }.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract))
             foreach (var consumer in type.GetInterfaces().Where(item => item.IsGenericType && item.GetGenericTypeDefinition() == typeof(IConsumer<>)))
-                services.AddScoped(consumer, type);
+                services.AddScoped(consumer, provider => type.Assembly == hostAssembly || IsInstalled(provider, type.Assembly)
+                    ? ActivatorUtilities.CreateInstance(provider, type)
+                    : Activator.CreateInstance(typeof(InactiveConsumer<>).MakeGenericType(consumer.GetGenericArguments())));
 
         var pluginType = pluginAssembly.GetTypes().Single(type => typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract);
         using (var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(pluginAssembly.Location)!, "plugin.json"))))
@@ -124,10 +127,12 @@ public static class NopHost
     }
 
     /// <summary>
-    /// Runs the action in a new scope that stands as the current request, so EngineContext resolves from it.
+    /// Runs the action in a new scope that stands as the current request, so EngineContext resolves from it;
+    /// one at a time (schedule tasks, install, uninstall).
     /// </summary>
     private static async Task InScopeAsync(IServiceProvider services, Func<IServiceProvider, Task> action)
     {
+        await _lock.WaitAsync();
         await using var scope = services.CreateAsyncScope();
         var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
         var previous = accessor.HttpContext;
@@ -139,6 +144,7 @@ public static class NopHost
         finally
         {
             accessor.HttpContext = previous;
+            _lock.Release();
         }
     }
 
@@ -168,6 +174,20 @@ public static class NopHost
         });
     }
 
+    private static bool IsInstalled(IServiceProvider provider, Assembly assembly)
+    {
+        var descriptor = provider.GetServices<PluginDescriptor>().First(item => item.PluginType.Assembly == assembly);
+        return provider.GetRequiredService<IPluginService>().GetPluginDescriptorBySystemNameAsync<IPlugin>(descriptor.SystemName).GetAwaiter().GetResult() != null;
+    }
+
+    /// <summary>
+    /// Stands for a consumer of a plug-in that is not installed.
+    /// </summary>
+    private class InactiveConsumer<T> : IConsumer<T>
+    {
+        public Task HandleEventAsync(T eventMessage) => Task.CompletedTask;
+    }
+
     private static PluginDescriptor GetDescriptor(IServiceProvider provider, Type pluginType)
     {
         return provider.GetServices<PluginDescriptor>().First(descriptor => descriptor.PluginType == pluginType);
@@ -191,39 +211,34 @@ public static class NopHost
     /// <summary>
     /// Runs a task: creates the class its Type names (searched in the loaded assemblies) and calls ExecuteAsync.
     /// </summary>
-    private static async Task RunTaskAsync(IServiceProvider services, int taskId)
+    private static Task RunTaskAsync(IServiceProvider services, int taskId)
     {
-        await _taskLock.WaitAsync();
-        try
+        return InScopeAsync(services, async provider =>
         {
-            await InScopeAsync(services, async provider =>
-            {
-                var repository = provider.GetRequiredService<IRepository<ScheduleTask>>();
-                var task = await repository.GetByIdAsync(taskId);
-                task.LastStartUtc = DateTime.UtcNow;
-                await repository.UpdateAsync(task);
-                try
-                {
-                    var type = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(task.Type)).FirstOrDefault(item => item != null)
-                        ?? throw new InvalidOperationException($"Schedule task type '{task.Type}' not found");
-                    await ((IScheduleTask)ActivatorUtilities.CreateInstance(provider, type)).ExecuteAsync();
-                    task.LastSuccessUtc = DateTime.UtcNow;
-                }
-                catch (Exception exception)
-                {
-                    await provider.GetRequiredService<ILogger>().ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
-                    if (task.StopOnError)
-                        task.Enabled = false;
-                }
+            var repository = provider.GetRequiredService<IRepository<ScheduleTask>>();
+            var task = await repository.GetByIdAsync(taskId);
+            if (task == null)
+                return;
 
-                task.LastEndUtc = DateTime.UtcNow;
-                await repository.UpdateAsync(task);
-            });
-        }
-        finally
-        {
-            _taskLock.Release();
-        }
+            task.LastStartUtc = DateTime.UtcNow;
+            await repository.UpdateAsync(task);
+            try
+            {
+                var type = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(task.Type)).FirstOrDefault(item => item != null)
+                    ?? throw new InvalidOperationException($"Schedule task type '{task.Type}' not found");
+                await ((IScheduleTask)ActivatorUtilities.CreateInstance(provider, type)).ExecuteAsync();
+                task.LastSuccessUtc = DateTime.UtcNow;
+            }
+            catch (Exception exception)
+            {
+                await provider.GetRequiredService<ILogger>().ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
+                if (task.StopOnError)
+                    task.Enabled = false;
+            }
+
+            task.LastEndUtc = DateTime.UtcNow;
+            await repository.UpdateAsync(task);
+        });
     }
 
     /// <summary>

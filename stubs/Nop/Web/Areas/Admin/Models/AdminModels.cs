@@ -27,7 +27,6 @@ namespace Nop.Web.Areas.Admin.Models.Common
     /// </summary>
     public enum SystemWarningLevel
     {
-        Warning = 0,
         CopyrightRemovalKey = 1
     }
 
