@@ -11,11 +11,13 @@ using Nop.Services.Catalog;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
 public partial class SquareSyncService {
+    private static readonly SemaphoreSlim _useLock = new(1, 1);
     private static readonly SemaphoreSlim _webhookLock = new(1, 1);
+    private static readonly AsyncLocal<bool> _reentrant = new();
     private static readonly ConcurrentDictionary<string, DateTime> _webhookEventIds = new(StringComparer.Ordinal);
 
     public virtual async Task HandleStockChangeAsync(int productId, int combinationId) {
-      if (c.Value) {
+      if (_reentrant.Value) {
         return;
       }
 
@@ -48,12 +50,12 @@ public partial class SquareSyncService {
         return;
       }
 
-      if (!await a.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
+      if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
         Interlocked.Exchange(ref f, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
         return;
       }
 
-      c.Value = true;
+      _reentrant.Value = true;
       try {
         link = await _linkService.GetLinkByIdAsync(link.Id);
         if (link == null || !link.Active || !link.SyncStock) {
@@ -77,8 +79,8 @@ public partial class SquareSyncService {
           }
         }
       } finally {
-        c.Value = false;
-        a.Release();
+        _reentrant.Value = false;
+        _useLock.Release();
       }
     }
 
@@ -358,11 +360,11 @@ public partial class SquareSyncService {
           return StatusCodes.Status200OK;
         }
 
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK; // another drain is running and will cover this change
         }
 
-        c.Value = true;
+        _reentrant.Value = true;
         try {
           try {
             await PullSquareStockCoreAsync(settings, ids, false, new SquareRunResult());
@@ -370,15 +372,15 @@ public partial class SquareSyncService {
             await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error, "Pulling stock after a Square webhook failed: " + exception.Message, ((exception as SquareSyncException)?.Details));
           }
         } finally {
-          c.Value = false;
-          a.Release();
+          _reentrant.Value = false;
+          _useLock.Release();
         }
       } else if (webhookEvent.Type == SquarePOSSyncDefaults.WebhookEventCatalog && settings.PriceMaster == PriceMaster.Square) {
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK;
         }
 
-        c.Value = true;
+        _reentrant.Value = true;
         try {
           try {
             await PullSquareCatalogCoreAsync(settings, new SquareRunResult());
@@ -386,8 +388,8 @@ public partial class SquareSyncService {
             await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error, "Pulling prices after a Square webhook failed: " + exception.Message, ((exception as SquareSyncException)?.Details));
           }
         } finally {
-          c.Value = false;
-          a.Release();
+          _reentrant.Value = false;
+          _useLock.Release();
         }
       }
 

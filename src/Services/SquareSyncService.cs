@@ -86,12 +86,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         private static long _lastWriteRequestTicks;
         private static long _lastFullSyncTicks;
 
-        //run lock shared by the scheduled task, manual runs and event handlers
-        private static readonly SemaphoreSlim a = new(1, 1);
+        //run lock shared by the scheduled task, manual runs, event handlers and webhooks
+        private static SemaphoreSlim a => _useLock;
         //serializes catalog upserts and image uploads
         private static readonly SemaphoreSlim b = new(1, 1);
-        //set while a run holds the run lock
-        private static readonly AsyncLocal<bool> c = new();
+        //set while a run holds the run lock, so store-side events it causes are not sent back
+        private static AsyncLocal<bool> c => _reentrant;
         private static long e;
         private static long f;
 
