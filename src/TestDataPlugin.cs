@@ -33,9 +33,9 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         protected const string RenewTrialPath = "/api/license/renew-trial";
 
         /// <summary>
-        /// Gets the state key holding the UTC start of the trial period.
+        /// Gets the setting key holding the UTC start of the trial period; it outlives an uninstall.
         /// </summary>
-        protected const string TrialStartKey = "LicenseTrialStartUtc";
+        protected const string TrialStartKey = "MelveVo.Misc.SquarePOSSync.LicenseTrialStartUtc";
 
         /// <summary>
         /// Gets the state key holding the licence server's last answer for the saved serial number.
@@ -84,11 +84,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <returns>The UTC end of the trial period.</returns>
         protected async Task<DateTime> GetTrialEndUtcAsync()
         {
-            var start = await _stateService.GetAsync<DateTime?>(TrialStartKey);
+            var start = await _settingService.GetSettingByKeyAsync<DateTime?>(TrialStartKey);
             if (start == null)
             {
                 start = DateTime.UtcNow;
-                await _stateService.SetAsync(TrialStartKey, start);
+                await _settingService.SetSettingAsync(TrialStartKey, start);
             }
 
             _trialEndUtc = DateTime.SpecifyKind(start.Value, DateTimeKind.Utc).AddDays(SquarePOSSyncDefaults.TrialPeriodDays);
@@ -232,7 +232,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
             if (answer?.Accepted != true)
                 return false;
 
-            await _stateService.SetAsync<DateTime?>(TrialStartKey, DateTime.UtcNow);
+            await _settingService.SetSettingAsync<DateTime?>(TrialStartKey, DateTime.UtcNow);
 
             return true;
         }

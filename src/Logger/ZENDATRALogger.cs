@@ -90,6 +90,7 @@ public class ZENDATRALogger
                     File.Move(logInfo.FullName, GetArchiveFilePath(), true);
                 }
 
+                Directory.CreateDirectory(logInfo.DirectoryName);
                 using var fileStream = new FileStream(logInfo.FullName, FileMode.Append, FileAccess.Write,
                     FileShare.ReadWrite | FileShare.Delete);
                 using var streamWriter = new StreamWriter(fileStream);

@@ -27,6 +27,10 @@ namespace Nop.Services.Configuration
 
         Task<IList<Setting>> GetAllSettingsAsync();
 
+        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
+
+        Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
+
         Task DeleteSettingsAsync(IList<Setting> settings);
 
         Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
@@ -99,6 +103,18 @@ namespace Nop.Services.Configuration
 
             return settings.FirstOrDefault(setting => setting.StoreId == storeId) ??
                 (loadSharedValueIfNotFound && storeId > 0 ? settings.FirstOrDefault(setting => setting.StoreId == 0) : null);
+        }
+
+        public async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false)
+        {
+            var setting = await GetSettingAsync(key, storeId, loadSharedValueIfNotFound);
+
+            return setting == null ? defaultValue : (T)FromText(setting.Value ?? string.Empty, typeof(T));
+        }
+
+        public Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true)
+        {
+            return SetSettingAsync(key.Trim().ToLowerInvariant(), ToText(value, typeof(T)), storeId);
         }
 
         public async Task<IList<Setting>> GetAllSettingsAsync()
