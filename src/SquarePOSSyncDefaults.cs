@@ -155,11 +155,6 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// </summary>
         public static string StockNotTrackedError => "Square does not track stock for this variation.";
 
-        /// <summary>
-        /// Gets the state key holding when stock was last pulled from Square.
-        /// </summary>
-        public static string LastStockSyncUtcKey => "LastStockSyncUtc";
-
         #endregion
 
         #region Log messages
@@ -748,11 +743,6 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
             /// Gets the key holding the watermark for the per-entry catalog recheck across all local rows.
             /// </summary>
             public const string LastCatalogCheckUtc = "LastCatalogCheckUtc";
-
-            /// <summary>
-            /// Gets the key holding when the incremental catalog pull was last attempted.
-            /// </summary>
-            public const string LastCatalogPullAttemptUtc = "LastCatalogPullAttemptUtc";
 
             /// <summary>
             /// Gets the state keys in the class.

@@ -148,7 +148,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             }
 
             await _stateService.SetAsync(SquarePOSSyncDefaults.State.LastCatalogPullUtc, SquareHttpClient.ParseRfc3339(latestTime) ?? DateTime.UtcNow);
-            await _stateService.SetAsync(SquarePOSSyncDefaults.State.LastCatalogPullAttemptUtc, DateTime.UtcNow);
+            await _stateService.SetAsync(SquarePOSSyncDefaults.State.LastCatalogCheckUtc, DateTime.UtcNow);
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastInventoryPullUtc, nextCursor);
                 }
 
-                await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.LastStockSyncUtcKey, DateTime.UtcNow);
+                await _stateService.SetAsync<DateTime?>(SquarePOSSyncDefaults.State.LastInventoryCheckUtc, DateTime.UtcNow);
             }
         }
     }
