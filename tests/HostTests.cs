@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.SquarePOSSync.Domain;
 using MelveVo.Plugin.Misc.SquarePOSSync.Services;
 using Microsoft.Data.Sqlite;
@@ -44,12 +42,6 @@ public class HostTests
     /// </summary>
     private Task<string> VariationIdAsync(int productId) => _store.InScopeAsync(async provider =>
         (await provider.GetRequiredService<SquareLinkService>().GetLinksByProductAsync(productId)).Single().SquareVariationId);
-
-    private async Task<JsonNode> SquarePostAsync(string path, object body)
-    {
-        var response = await _store.SquareClient.PostAsJsonAsync(path, body);
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync());
-    }
 
     private Task<DateTime?> TrialStartAsync() => _store.InScopeAsync(async provider =>
     {
@@ -125,11 +117,11 @@ public class HostTests
         await _store.PostFormAsync("/Admin/Product/Edit", ("Id", product.Id.ToString()), ("Name", product.Name), ("Sku", product.Sku),
             ("Price", "12.5"), ("StockQuantity", "9"), ("Published", "true"));
 
-        var counts = await SquarePostAsync("/v2/inventory/counts/batch-retrieve",
+        var counts = await _store.SquarePostAsync("/v2/inventory/counts/batch-retrieve",
             new { catalog_object_ids = new[] { variationId }, location_ids = new[] { StoreFixture.LocationId } });
         Assert.Equal("9", (string)counts["counts"][0]["quantity"]);
 
-        async Task<long> SquarePriceAsync() => (long)(await SquarePostAsync("/v2/catalog/batch-retrieve", new { object_ids = new[] { variationId } }))
+        async Task<long> SquarePriceAsync() => (long)(await _store.SquarePostAsync("/v2/catalog/batch-retrieve", new { object_ids = new[] { variationId } }))
             ["objects"][0]["item_variation_data"]["price_money"]["amount"];
         Assert.Equal(1000, await SquarePriceAsync());
 

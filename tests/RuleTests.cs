@@ -24,25 +24,6 @@ public class RuleTests
         _store = store;
     }
 
-    internal static async Task<JObject> PostJsonAsync(HttpClient client, string path, JObject body)
-    {
-        var response = await client.PostAsync(path, new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
-
-        return JObject.Parse(await response.Content.ReadAsStringAsync());
-    }
-
-    private async Task<int?> SquareCountAsync(string variationId)
-    {
-        var answer = await PostJsonAsync(_store.SquareClient, "/v2/inventory/counts/batch-retrieve", new JObject
-        {
-            ["catalog_object_ids"] = new JArray(variationId),
-            ["location_ids"] = new JArray(StoreFixture.LocationId)
-        });
-        var count = (answer["counts"] as JArray)?.FirstOrDefault(item => (string)item["state"] == "IN_STOCK");
-
-        return count == null ? null : (int)decimal.Parse((string)count["quantity"]!, System.Globalization.CultureInfo.InvariantCulture);
-    }
-
     private Task<T> SyncAsync<T>(Func<SquareSyncService, SquareLinkService, Task<T>> action)
     {
         return _store.InScopeAsync(provider => action(provider.GetRequiredService<SquareSyncService>(), provider.GetRequiredService<SquareLinkService>()));
@@ -92,7 +73,7 @@ public class RuleTests
         var countLink = await ExportAsync(counted);
         await QueueAsync(countLink, (StockChangeType.Adjustment, 2), (StockChangeType.PhysicalCount, 10), (StockChangeType.Adjustment, -3));
         await AdjustStockAsync(counted, 3); //5 -> 8: the event queues +1 and sends the link's queue
-        Assert.Equal(8, await SquareCountAsync(countLink.SquareVariationId));
+        Assert.Equal(8, await _store.SquareCountAsync(countLink.SquareVariationId));
         Assert.StartsWith("RULE-COAL-1: Square count 8" + Environment.NewLine + Environment.NewLine, await LastStockLogAsync(counted));
 
         //adjustments alone are summed onto Square's count
@@ -100,7 +81,7 @@ public class RuleTests
         var adjustLink = await ExportAsync(adjusted);
         await QueueAsync(adjustLink, (StockChangeType.Adjustment, 2), (StockChangeType.Adjustment, -4));
         await AdjustStockAsync(adjusted, 1); //5 -> 6: the event queues +3
-        Assert.Equal(6, await SquareCountAsync(adjustLink.SquareVariationId));
+        Assert.Equal(6, await _store.SquareCountAsync(adjustLink.SquareVariationId));
         Assert.StartsWith("RULE-COAL-2: +1" + Environment.NewLine + Environment.NewLine, await LastStockLogAsync(adjusted));
 
         var left = await SyncAsync((_, links) => links.GetStockChangesByLinksAsync(new[] { countLink.Id, adjustLink.Id }));
@@ -131,7 +112,7 @@ public class RuleTests
                 })
             }
         };
-        var upserted = await PostJsonAsync(_store.SquareClient, "/v2/catalog/batch-upsert", new JObject
+        var upserted = await _store.SquarePostAsync("/v2/catalog/batch-upsert", new JObject
         {
             ["idempotency_key"] = Guid.NewGuid().ToString(),
             ["batches"] = new JArray(new JObject
@@ -163,7 +144,7 @@ public class RuleTests
         finally
         {
             //the Square items are deleted again, so no later import picks them up
-            await PostJsonAsync(_store.SquareClient, "/v2/catalog/batch-upsert", new JObject
+            await _store.SquarePostAsync("/v2/catalog/batch-upsert", new JObject
             {
                 ["idempotency_key"] = Guid.NewGuid().ToString(),
                 ["batches"] = new JArray(new JObject
@@ -228,7 +209,7 @@ public class RuleTests
                 return await sync.PushStockAsync(new[] { kept });
             });
             Assert.Null((await StateAsync()).Link.LastError);
-            Assert.Equal(2, await SquareCountAsync(variationId));
+            Assert.Equal(2, await _store.SquareCountAsync(variationId));
         }
         finally
         {

@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using LicenseServer.Stub;
 using MelveVo.Plugin.Misc.SquarePOSSync;
 using MelveVo.Plugin.Misc.SquarePOSSync.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
@@ -157,6 +159,31 @@ public sealed class StoreFixture : IAsyncLifetime
             await provider.GetRequiredService<IProductService>().InsertProductAsync(product);
             return product;
         });
+    }
+
+    /// <summary>
+    /// Posts JSON to the Square stand-in, as Square's dashboard would read or change the account.
+    /// </summary>
+    public async Task<JObject> SquarePostAsync(string path, object body)
+    {
+        var response = await SquareClient.PostAsync(path, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
+        var json = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.True(response.IsSuccessStatusCode, json.ToString());
+        return json;
+    }
+
+    /// <summary>
+    /// Gets the variation's IN_STOCK count at Square.
+    /// </summary>
+    public async Task<decimal?> SquareCountAsync(string variationId)
+    {
+        var answer = await SquarePostAsync("/v2/inventory/counts/batch-retrieve", new
+        {
+            catalog_object_ids = new[] { variationId },
+            location_ids = new[] { LocationId },
+            states = new[] { "IN_STOCK" }
+        });
+        return (answer["counts"] as JArray)?.Select(count => (decimal?)count["quantity"]).SingleOrDefault();
     }
 
     public async Task<string> PostFormAsync(string url, params (string Name, string Value)[] fields)

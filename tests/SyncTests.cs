@@ -28,18 +28,10 @@ public class SyncTests
 
     private static string NewSku(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..8];
 
-    private async Task<JObject> SquarePostAsync(string path, object body)
-    {
-        var response = await _store.SquareClient.PostAsync(path, new StringContent(JObject.FromObject(body).ToString(), System.Text.Encoding.UTF8, "application/json"));
-        var json = JObject.Parse(await response.Content.ReadAsStringAsync());
-        Assert.True(response.IsSuccessStatusCode, json.ToString());
-        return json;
-    }
-
     /// <summary>Square's live variation with the SKU, read as Square's dashboard would.</summary>
     private async Task<JObject> FindVariationAsync(string sku)
     {
-        var answer = await SquarePostAsync("/v2/catalog/search", new
+        var answer = await _store.SquarePostAsync("/v2/catalog/search", new
         {
             object_types = new[] { "ITEM_VARIATION" },
             query = new { exact_query = new { attribute_name = "sku", attribute_value = sku } }
@@ -47,21 +39,10 @@ public class SyncTests
         return (answer["objects"] as JArray)?.OfType<JObject>().SingleOrDefault();
     }
 
-    private async Task<decimal?> SquareCountAsync(string variationId)
-    {
-        var answer = await SquarePostAsync("/v2/inventory/counts/batch-retrieve", new
-        {
-            catalog_object_ids = new[] { variationId },
-            location_ids = new[] { StoreFixture.LocationId },
-            states = new[] { "IN_STOCK" }
-        });
-        return (answer["counts"] as JArray)?.Select(count => (decimal?)count["quantity"]).SingleOrDefault();
-    }
-
     private Task SetSquareCountAsync(string variationId, int quantity)
     {
         var count = new { catalog_object_id = variationId, location_id = StoreFixture.LocationId, state = "IN_STOCK", quantity = quantity.ToString() };
-        return SquarePostAsync("/v2/inventory/changes/batch-create",
+        return _store.SquarePostAsync("/v2/inventory/changes/batch-create",
             new { idempotency_key = Guid.NewGuid().ToString(), changes = new[] { new { type = "PHYSICAL_COUNT", physical_count = count } } });
     }
 
@@ -164,7 +145,7 @@ public class SyncTests
     {
         var variation = await FindVariationAsync(sku);
         variation["item_variation_data"]["price_money"]["amount"] = amount;
-        await SquarePostAsync("/v2/catalog/batch-upsert", new
+        await _store.SquarePostAsync("/v2/catalog/batch-upsert", new
         {
             idempotency_key = Guid.NewGuid().ToString(),
             batches = new[] { new { objects = new[] { variation } } }
@@ -200,7 +181,7 @@ public class SyncTests
         Assert.Contains("notification-success", html);
         Assert.Matches("Last stock check</label> \\d", html);
         Assert.Matches("Last catalog check</label> \\d", html);
-        Assert.Equal(8m, await SquareCountAsync(pushedLink.SquareVariationId));
+        Assert.Equal(8m, await _store.SquareCountAsync(pushedLink.SquareVariationId));
         Assert.Equal(1100, (long)(await FindVariationAsync(pushed.Sku))["item_variation_data"]["price_money"]["amount"]);
         Assert.False((await GetLinksAsync(pushed.Id)).Single().PriceDirty);
         Assert.Equal(9, (await GetProductAsync(pulled.Id)).StockQuantity);
@@ -250,7 +231,7 @@ public class SyncTests
         var (product, link) = await ExportSimpleAsync("event-stock", 10m, 5);
 
         await AdjustInventoryAsync(product.Id, -2, null);
-        Assert.Equal(3m, await SquareCountAsync(link.SquareVariationId));
+        Assert.Equal(3m, await _store.SquareCountAsync(link.SquareVariationId));
 
         await UpdateProductAsync(product.Id, item => item.Price = 12m);
         Assert.True((await GetLinksAsync(product.Id)).Single().PriceDirty);
@@ -267,7 +248,7 @@ public class SyncTests
         Assert.True((bool)(await PostLinkActionAsync("ExportProduct", "productId", product.Id))["success"]);
 
         await AdjustInventoryAsync(product.Id, -1, combinations[0].AttributesXml);
-        Assert.Equal(3m, await SquareCountAsync((string)(await FindVariationAsync(combinations[0].Sku))["id"]));
+        Assert.Equal(3m, await _store.SquareCountAsync((string)(await FindVariationAsync(combinations[0].Sku))["id"]));
 
         await _store.InScopeAsync(async provider =>
         {
@@ -302,7 +283,7 @@ public class SyncTests
         var squareSku = NewSku("preview-square");
         var squareItem = JObject.Parse("{type:'ITEM',id:'#item',present_at_all_locations:true,item_data:{name:'Square only',variations:[{type:'ITEM_VARIATION',id:'#variation'," +
             "present_at_all_locations:true,item_variation_data:{item_id:'#item',name:'Regular',sku:'" + squareSku + "',pricing_type:'FIXED_PRICING',price_money:{amount:300,currency:'USD'}}}]}}");
-        await SquarePostAsync("/v2/catalog/batch-upsert", new { idempotency_key = Guid.NewGuid().ToString(), batches = new[] { new { objects = new[] { squareItem } } } });
+        await _store.SquarePostAsync("/v2/catalog/batch-upsert", new { idempotency_key = Guid.NewGuid().ToString(), batches = new[] { new { objects = new[] { squareItem } } } });
         await ConnectAsync();
 
         var exportAfter = await PostConfigureAsync("preview-export");
@@ -360,7 +341,7 @@ public class SyncTests
         var variation = await FindVariationAsync(product.Sku);
         Assert.Equal(link.SquareVariationId, (string)variation["id"]);
         Assert.Equal(1250, (long)variation["item_variation_data"]["price_money"]["amount"]);
-        Assert.Equal(7m, await SquareCountAsync(link.SquareVariationId));
+        Assert.Equal(7m, await _store.SquareCountAsync(link.SquareVariationId));
     }
 
     [Fact]
@@ -378,7 +359,7 @@ public class SyncTests
         Assert.Equal((string)small["item_variation_data"]["item_id"], (string)large["item_variation_data"]["item_id"]);
         Assert.Equal(1000, (long)small["item_variation_data"]["price_money"]["amount"]);
         Assert.Equal(1200, (long)large["item_variation_data"]["price_money"]["amount"]);
-        Assert.Equal(6m, await SquareCountAsync((string)large["id"]));
+        Assert.Equal(6m, await _store.SquareCountAsync((string)large["id"]));
     }
 
     [Fact]
@@ -389,7 +370,7 @@ public class SyncTests
 
         await UpdateProductAsync(product.Id, item => item.StockQuantity = 6);
         Assert.True((bool)(await PostLinkActionAsync("PushStock", "linkId", link.Id))["success"]);
-        Assert.Equal(6m, await SquareCountAsync(link.SquareVariationId));
+        Assert.Equal(6m, await _store.SquareCountAsync(link.SquareVariationId));
 
         await SetSquareCountAsync(link.SquareVariationId, 2);
         Assert.True((bool)(await PostLinkActionAsync("PullStock", "linkId", link.Id))["success"]);
@@ -412,8 +393,8 @@ public class SyncTests
         combinations[0].StockQuantity = 7;
         await _store.InScopeAsync(provider => provider.GetRequiredService<IRepository<ProductAttributeCombination>>().UpdateAsync(combinations[0]));
         Assert.True((bool)(await PostLinkActionAsync("PushStock", "productId", product.Id))["success"]);
-        Assert.Equal(7m, await SquareCountAsync(small));
-        Assert.Equal(6m, await SquareCountAsync(large));
+        Assert.Equal(7m, await _store.SquareCountAsync(small));
+        Assert.Equal(6m, await _store.SquareCountAsync(large));
 
         await SetSquareCountAsync(large, 1);
         Assert.True((bool)(await PostLinkActionAsync("PullStock", "productId", product.Id))["success"]);
@@ -445,7 +426,7 @@ public class SyncTests
 
         Assert.True((bool)(await PostLinkActionAsync("SendProductData", "productId", product.Id))["success"]);
 
-        var item = await SquarePostAsync("/v2/catalog/batch-retrieve", new { object_ids = new[] { link.SquareItemId } });
+        var item = await _store.SquarePostAsync("/v2/catalog/batch-retrieve", new { object_ids = new[] { link.SquareItemId } });
         Assert.Equal("send-data renamed", (string)item["objects"][0]["item_data"]["name"]);
     }
 

@@ -115,7 +115,7 @@ public class WebhookTests
             Assert.Equal(5, (await ProductAsync(product.Id)).StockQuantity);
 
             //a count changed at Square reaches the store through the event Square delivers
-            await RuleTests.PostJsonAsync(_store.SquareClient, "/v2/inventory/changes/batch-create", new JObject
+            await _store.SquarePostAsync("/v2/inventory/changes/batch-create", new JObject
             {
                 ["idempotency_key"] = Guid.NewGuid().ToString(),
                 ["changes"] = new JArray(new JObject
@@ -131,9 +131,9 @@ public class WebhookTests
             Assert.Equal(17, (await WaitForAsync(() => ProductAsync(product.Id), p => p.StockQuantity == 17)).StockQuantity);
 
             //a price changed at Square reaches the store through the catalog event
-            var item = (await RuleTests.PostJsonAsync(_store.SquareClient, "/v2/catalog/batch-retrieve", new JObject { ["object_ids"] = new JArray(link.SquareItemId) }))["objects"]![0]!;
+            var item = (await _store.SquarePostAsync("/v2/catalog/batch-retrieve", new JObject { ["object_ids"] = new JArray(link.SquareItemId) }))["objects"]![0]!;
             item["item_data"]!["variations"]![0]!["item_variation_data"]!["price_money"]!["amount"] = 1999;
-            Assert.Null((await RuleTests.PostJsonAsync(_store.SquareClient, "/v2/catalog/batch-upsert", new JObject
+            Assert.Null((await _store.SquarePostAsync("/v2/catalog/batch-upsert", new JObject
             {
                 ["idempotency_key"] = Guid.NewGuid().ToString(), ["batches"] = new JArray(new JObject { ["objects"] = new JArray(item) })
             }))["errors"]);
