@@ -30,6 +30,15 @@ public class HostTests
         return (long)command.ExecuteScalar();
     }
 
+    private void Execute(string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_store.Folder, "nop.db")};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+
     private (long Tables, long Indexes, long Settings, long Tasks, long Strings) PluginData() =>
         (Count("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name LIKE 'ZENDATRA_SquarePOSSync_%'"),
             Count("SELECT COUNT(*) FROM sqlite_master WHERE type = 'index' AND name LIKE 'IX_ZENDATRA_SquarePOSSync_%'"),
@@ -66,6 +75,22 @@ public class HostTests
         // a reinstall does not start a new trial
         Assert.Equal(trialStart, await TrialStartAsync());
         Assert.Contains("Access token", await _store.Client.GetStringAsync("/Admin/SquarePOSSync/Configure"));
+    }
+
+    [Fact]
+    public async Task StartAfterAVersionChangeRunsThePluginUpdate()
+    {
+        var recorded = Path.Combine(_store.Folder, "App_Data", "plugins.json");
+        await _store.Store.StopAsync();
+        File.WriteAllText(recorded, "{\"" + SquarePOSSyncDefaults.SystemName + "\":\"1.00\"}");
+        Execute("UPDATE Setting SET Value = '100' WHERE Name = 'squarepossyncsettings.version'");
+        Execute("DELETE FROM ScheduleTask WHERE Type = 'MelveVo.Plugin.Misc.SquarePOSSync.Services.SquareSyncTask'");
+
+        await _store.StartStoreAsync();
+
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM Setting WHERE Name = 'squarepossyncsettings.version' AND Value = '101'"));
+        Assert.Equal(1, PluginData().Tasks);
+        Assert.Contains("\"1.01\"", File.ReadAllText(recorded));
     }
 
     [Fact]

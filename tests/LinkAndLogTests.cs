@@ -89,7 +89,10 @@ public class LinkAndLogTests
         const string grid = "/Admin/SquarePOSSyncLog/LogList";
         string yesterday = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
 
-        Assert.Contains($"value=\"{productId}\"", await _store.Client.GetStringAsync("/Admin/SquarePOSSyncLog/List?productId=" + productId));
+        var page = await _store.Client.GetStringAsync("/Admin/SquarePOSSyncLog/List?productId=" + productId);
+        Assert.Contains($"value=\"{productId}\"", page);
+        // the type and level filters offer the host's "All"
+        Assert.Equal(2, page.Split("value=\"0\">All</option>").Length - 1);
 
         var (rows, total) = await GridAsync(grid, ("ProductId", productId));
         Assert.True(total > 0);

@@ -40,6 +40,7 @@ public sealed class StoreFixture : IAsyncLifetime
     public WebApplication Store { get; private set; }
     public HttpClient Client { get; private set; }
     public HttpClient SquareClient { get; private set; }
+    private Dictionary<string, string> _settings;
 
     private static string FreeAddress()
     {
@@ -76,15 +77,24 @@ public sealed class StoreFixture : IAsyncLifetime
 
         Square = SquareStub.Build(squareAddress, configuration);
         LicenseServer = LicenseServerStub.Build(licenseAddress);
-        Store = NopHost.Build(new[] { "--contentRoot", Folder }, typeof(SquarePOSSyncPlugin).Assembly,
-            builder => builder.Configuration.AddInMemoryCollection(settings));
+        _settings = settings;
         await Square.StartAsync();
         await LicenseServer.StartAsync();
-        await Store.StartAsync();
+        await StartStoreAsync();
 
         Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(storeAddress) };
         SquareClient = new HttpClient { BaseAddress = new Uri(squareAddress) };
         SquareClient.DefaultRequestHeaders.Authorization = new("Bearer", Token);
+    }
+
+    /// <summary>
+    /// Starts the store on the fixture's folder, as a new start of the example does.
+    /// </summary>
+    public async Task StartStoreAsync()
+    {
+        Store = NopHost.Build(new[] { "--contentRoot", Folder }, typeof(SquarePOSSyncPlugin).Assembly,
+            builder => builder.Configuration.AddInMemoryCollection(_settings));
+        await Store.StartAsync();
     }
 
     public async Task DisposeAsync()

@@ -48,7 +48,7 @@ namespace Nop.Data
             Insert.IntoTable(nameof(ProductTemplate)).Row(new { Name = "Simple product", ViewPath = "ProductTemplate.Simple" });
             Insert.IntoTable(nameof(CategoryTemplate)).Row(new { Name = "Products in Grid or Lines" });
             Insert.IntoTable(nameof(Customer)).Row(new { Email = "admin@127.0.0.1" });
-            Insert.IntoTable(nameof(LocaleStringResource)).Row(new { ResourceName = "Admin.Catalog.Products.BulkEdit.List.SearchCategory.All", ResourceValue = "All" });
+            Insert.IntoTable(nameof(LocaleStringResource)).Row(new { ResourceName = "admin.catalog.products.bulkedit.list.searchcategory.all", ResourceValue = "All" });
         }
 
         public override void Down()

@@ -74,7 +74,7 @@ namespace Nop.Services.Plugins
     }
 
     /// <summary>
-    /// The registered plugin descriptors; the installed system names are kept in App_Data/plugins.json.
+    /// The registered plugin descriptors; the installed system names and their versions are kept in App_Data/plugins.json.
     /// </summary>
     public class PluginService : IPluginService
     {
@@ -88,9 +88,18 @@ namespace Nop.Services.Plugins
             _filePath = fileProvider.MapPath("~/App_Data/plugins.json");
         }
 
-        private List<string> ReadInstalled()
+        private Dictionary<string, string> ReadInstalled()
         {
-            return File.Exists(_filePath) ? JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_filePath)) : new List<string>();
+            return new Dictionary<string, string>(File.Exists(_filePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_filePath)) : new(),
+                StringComparer.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// The version recorded when the plugin was installed or last updated; null when it is not installed.
+        /// </summary>
+        public string GetInstalledVersion(string systemName)
+        {
+            return ReadInstalled().GetValueOrDefault(systemName);
         }
 
         public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
@@ -99,23 +108,24 @@ namespace Nop.Services.Plugins
             var descriptor = _descriptors.FirstOrDefault(item => string.Equals(item.SystemName, systemName, StringComparison.InvariantCultureIgnoreCase)
                 && typeof(TPlugin).IsAssignableFrom(item.PluginType));
             if (descriptor != null)
-                descriptor.Installed = installed.Contains(descriptor.SystemName, StringComparer.InvariantCultureIgnoreCase);
+                descriptor.Installed = installed.ContainsKey(descriptor.SystemName);
 
             return Task.FromResult(loadMode == LoadPluginsMode.InstalledOnly && descriptor?.Installed != true ? null : descriptor);
         }
 
         /// <summary>
-        /// Marks a plugin installed or not (the host calls it after InstallAsync / UninstallAsync).
+        /// Records a plugin installed at the version, or not installed when the version is null
+        /// (the host calls it after InstallAsync / UpdateAsync / UninstallAsync).
         /// </summary>
-        public async Task SetInstalledAsync(string systemName, bool installed)
+        public async Task SetInstalledAsync(string systemName, string version)
         {
             await _lock.WaitAsync();
             try
             {
                 var names = ReadInstalled();
-                names.RemoveAll(name => string.Equals(name, systemName, StringComparison.InvariantCultureIgnoreCase));
-                if (installed)
-                    names.Add(systemName);
+                names.Remove(systemName);
+                if (version != null)
+                    names[systemName] = version;
 
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
                 await File.WriteAllTextAsync(_filePath, JsonSerializer.Serialize(names));

@@ -62,7 +62,13 @@ public static class NopHost
 
         var hostAssembly = typeof(NopHost).Assembly;
         var mvc = services.AddControllersWithViews()
-            .AddRazorOptions(options => options.AreaViewLocationFormats.Add("/Web/Views/{1}/{0}.cshtml"));
+            .AddRazorOptions(options =>
+            {
+                // the host's views, and its layouts by name (_AdminLayout, _ConfigurePlugin)
+                options.AreaViewLocationFormats.Add("/Web/Views/{1}/{0}.cshtml");
+                options.AreaViewLocationFormats.Add("/Web/Views/Shared/{0}.cshtml");
+                options.ViewLocationFormats.Add("/Web/Views/Shared/{0}.cshtml");
+            });
         foreach (var assembly in new[] { hostAssembly, pluginAssembly })
         {
             foreach (var part in mvc.PartManager.ApplicationParts.Where(part => part.Name == assembly.GetName().Name).ToList())
@@ -100,6 +106,8 @@ public static class NopHost
         MigrationManager.ApplyUpMigrations(hostAssembly, configuration.GetNopConnectionString());
         if (newDatabase)
             InstallPluginAsync(app.Services, pluginType).GetAwaiter().GetResult();
+        else
+            UpdatePluginAsync(app.Services, pluginType).GetAwaiter().GetResult();
 
         app.Lifetime.ApplicationStarted.Register(() =>
         {
@@ -157,7 +165,26 @@ public static class NopHost
         {
             MigrationManager.ApplyUpMigrations(pluginType.Assembly, provider.GetRequiredService<IConfiguration>().GetNopConnectionString());
             await ((IPlugin)provider.GetRequiredService(pluginType)).InstallAsync();
-            await provider.GetRequiredService<PluginService>().SetInstalledAsync(GetDescriptor(provider, pluginType).SystemName, true);
+            await provider.GetRequiredService<PluginService>().SetInstalledAsync(GetDescriptor(provider, pluginType).SystemName, GetDescriptor(provider, pluginType).Version);
+        });
+    }
+
+    /// <summary>
+    /// Updates the installed plug-in when plugin.json's version differs from the recorded one: its migrations,
+    /// then its UpdateAsync(recorded, new); records the new version.
+    /// </summary>
+    private static Task UpdatePluginAsync(IServiceProvider services, Type pluginType)
+    {
+        return InScopeAsync(services, async provider =>
+        {
+            var descriptor = GetDescriptor(provider, pluginType);
+            var recorded = provider.GetRequiredService<PluginService>().GetInstalledVersion(descriptor.SystemName);
+            if (recorded == null || recorded == descriptor.Version)
+                return;
+
+            MigrationManager.ApplyUpMigrations(pluginType.Assembly, provider.GetRequiredService<IConfiguration>().GetNopConnectionString());
+            await ((IPlugin)provider.GetRequiredService(pluginType)).UpdateAsync(recorded, descriptor.Version);
+            await provider.GetRequiredService<PluginService>().SetInstalledAsync(descriptor.SystemName, descriptor.Version);
         });
     }
 
@@ -170,7 +197,7 @@ public static class NopHost
         {
             await ((IPlugin)provider.GetRequiredService(pluginType)).UninstallAsync();
             MigrationManager.ApplyDownMigrations(pluginType.Assembly, provider.GetRequiredService<IConfiguration>().GetNopConnectionString());
-            await provider.GetRequiredService<PluginService>().SetInstalledAsync(GetDescriptor(provider, pluginType).SystemName, false);
+            await provider.GetRequiredService<PluginService>().SetInstalledAsync(GetDescriptor(provider, pluginType).SystemName, null);
         });
     }
 
