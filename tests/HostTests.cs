@@ -21,23 +21,19 @@ public class HostTests
         _store = store;
     }
 
-    private long Count(string sql)
+    /// <summary>
+    /// Runs the SQL on the store's database; returns the first value it selects.
+    /// </summary>
+    private object Execute(string sql)
     {
         using var connection = new SqliteConnection($"Data Source={Path.Combine(_store.Folder, "nop.db")};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
-        return (long)command.ExecuteScalar();
+        return command.ExecuteScalar();
     }
 
-    private void Execute(string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={Path.Combine(_store.Folder, "nop.db")};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
+    private long Count(string sql) => (long)Execute(sql);
 
     private (long Tables, long Indexes, long Settings, long Tasks, long Strings) PluginData() =>
         (Count("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name LIKE 'ZENDATRA_SquarePOSSync_%'"),

@@ -165,7 +165,8 @@ public static class NopHost
         {
             MigrationManager.ApplyUpMigrations(pluginType.Assembly, provider.GetRequiredService<IConfiguration>().GetNopConnectionString());
             await ((IPlugin)provider.GetRequiredService(pluginType)).InstallAsync();
-            await provider.GetRequiredService<PluginService>().SetInstalledAsync(GetDescriptor(provider, pluginType).SystemName, GetDescriptor(provider, pluginType).Version);
+            var descriptor = GetDescriptor(provider, pluginType);
+            await provider.GetRequiredService<PluginService>().SetInstalledAsync(descriptor.SystemName, descriptor.Version);
         });
     }
 
