@@ -394,7 +394,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <summary>
         /// Gets the Square error codes that indicate a version conflict (stale local object version).
         /// </summary>
-        public static string[] VersionConflictCodes => new[] { "VERSION_MISMATCH", "https://connect.squareup.com" };
+        public static string[] VersionConflictCodes => new[] { "VERSION_MISMATCH", "CONFLICT" };
 
         #endregion
 
@@ -763,7 +763,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
                 InitialSyncRetries,
                 LastInventoryPullUtc,
                 LastInventoryCheckUtc,
-                LastCatalogPullUtc
+                LastCatalogPullUtc,
+                LastCatalogCheckUtc
             };
         }
     }

@@ -3,6 +3,7 @@ using MelveVo.Plugin.Misc.SquarePOSSync.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Web;
@@ -319,7 +320,9 @@ public class SyncTests
 
         var html = await PostConfigureAsync("export-new");
 
-        Assert.Contains("New products exported", html);
+        Assert.Matches("New products exported: [1-9]", html);
+        Assert.Equal(InitialSyncStatus.Done, await _store.InScopeAsync(provider =>
+            provider.GetRequiredService<ISquarePOSSyncStateService>().GetAsync(SquarePOSSyncDefaults.State.InitialSyncStatus, InitialSyncStatus.None)));
         var link = Assert.Single(await GetLinksAsync(product.Id));
         Assert.Equal(link.SquareVariationId, (string)(await FindVariationAsync(product.Sku))["id"]);
 
@@ -379,6 +382,42 @@ public class SyncTests
         await UpdateProductAsync(product.Id, item => item.Price = 14m);
         Assert.True((bool)(await PostLinkActionAsync("PushPrice", "productId", product.Id))["success"]);
         Assert.Equal(1400, (long)(await FindVariationAsync(product.Sku))["item_variation_data"]["price_money"]["amount"]);
+    }
+
+    [Fact]
+    public async Task PullStockFallsBackToTheProductsWarehouseWhenTheConfiguredOneHasNoRecord()
+    {
+        await ConnectAsync();
+        var (product, link) = await ExportSimpleAsync("warehouse", 10m, 5);
+        var record = await _store.InScopeAsync(async provider =>
+        {
+            var warehouses = provider.GetRequiredService<IRepository<Warehouse>>();
+            Warehouse main = new() { Name = "Main" }, outlet = new() { Name = "Outlet" };
+            await warehouses.InsertAsync(main);
+            await warehouses.InsertAsync(outlet);
+            var pwi = new ProductWarehouseInventory { ProductId = product.Id, WarehouseId = main.Id, StockQuantity = 5 };
+            await provider.GetRequiredService<IRepository<ProductWarehouseInventory>>().InsertAsync(pwi);
+            await _store.ConnectAsync(settings => settings.WarehouseId = outlet.Id);
+            return pwi;
+        });
+        try
+        {
+            await UpdateProductAsync(product.Id, item =>
+            {
+                item.UseMultipleWarehouses = true;
+                item.WarehouseId = record.WarehouseId;
+            });
+            await SetSquareCountAsync(link.SquareVariationId, 8);
+
+            Assert.True((bool)(await PostLinkActionAsync("PullStock", "linkId", link.Id))["success"]);
+
+            var records = await _store.InScopeAsync(provider => provider.GetRequiredService<IProductService>().GetAllProductWarehouseInventoryRecordsAsync(product.Id));
+            Assert.Equal(8, Assert.Single(records).StockQuantity);
+        }
+        finally
+        {
+            await _store.ConnectAsync(settings => settings.WarehouseId = 0);
+        }
     }
 
     [Fact]

@@ -85,6 +85,7 @@ public static class InstallLocaleResources
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.ActionSkip"] = "Skip",
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.TooManyCombinations"] = "More than {0} attribute combinations.",
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.NoAttributeValues"] = "The attribute combination has no values.",
+        ["Plugins.MelveVo.SquarePOSSync.Square.Preview.Excluded"] = "Unlinked before; it is left alone.",
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.LinkedToOtherProduct"] = "Already linked to another product.",
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.SameSkuInNop"] = "SKU {0} is used by {1} nopCommerce products or combinations.",
         ["Plugins.MelveVo.SquarePOSSync.Square.Preview.SameSkuInSquare"] = "SKU {0} is used by {1} Square variations.",

@@ -104,13 +104,12 @@ public class SquarePOSSyncStateService : ISquarePOSSyncStateService
             {
                 var migrationRunner = _serviceProvider.GetRequiredService<IMigrationRunner>();
                 migrationRunner.Up(new StateSchemaMigration());
+                _isTableVerified = true;
             }
             catch (Exception exception)
             {
                 await _logger.ErrorAsync($"{SquarePOSSyncDefaults.SystemName} - {SquarePOSSyncDefaults.MigrationTraceItemName} error: {exception.Message}", exception);
             }
-
-            _isTableVerified = true;
         }
         finally
         {

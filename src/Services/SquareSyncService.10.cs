@@ -231,7 +231,7 @@ public partial class SquareSyncService
         var tooMany = string.Format(await GetResourceAsync("Square.Preview.TooManyCombinations"), SquarePOSSyncDefaults.MaxCombinationsPerProduct);
 
         var noValues = await GetResourceAsync("Square.Preview.NoAttributeValues");
-        var excluded = await GetResourceAsync("Square.Preview.TooManyCombinations");
+        var excluded = await GetResourceAsync("Square.Preview.Excluded");
         var linkedToOther = await GetResourceAsync("Square.Preview.LinkedToOtherProduct");
 
         if (export)

@@ -37,7 +37,7 @@ public partial class SquareSyncService
 
         var unresolved = (await _linkService.GetPendingUnresolvedLinkIdsAsync()).ToHashSet();
         var waitingRows = allRows
-            .Where(row => row.BatchKey == null && !unresolved.Contains(row.LinkId)
+            .Where(row => row.BatchKey == null && unresolved.Contains(row.LinkId)
                 && links.TryGetValue(row.LinkId, out var link) && link.Active && link.SyncStock)
             .ToList();
         ApplyCoalescing(waitingRows);

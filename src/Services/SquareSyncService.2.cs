@@ -133,7 +133,7 @@ public partial class SquareSyncService
         var records = await _productService.GetAllProductWarehouseInventoryRecordsAsync(product.Id);
 
         // The configured warehouse, else nop's own default for the product, else any record.
-        var row = settings.WarehouseId > 0 ? records.FirstOrDefault(item => item.WarehouseId == settings.WarehouseId) : records.FirstOrDefault(item => item.WarehouseId == product.WarehouseId) ?? records.FirstOrDefault();
+        var row = (settings.WarehouseId > 0 ? records.FirstOrDefault(item => item.WarehouseId == settings.WarehouseId) : null) ?? records.FirstOrDefault(item => item.WarehouseId == product.WarehouseId) ?? records.FirstOrDefault();
 
         if (row == null)
             return "No warehouse inventory record exists for this product.";

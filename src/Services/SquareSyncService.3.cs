@@ -113,9 +113,10 @@ public partial class SquareSyncService
             else
             {
                 if (isPhysicalCount || link.SyncedQuantity != null)
+                {
                     link.SyncedQuantity = expected;
-
-                link.LastSquareQuantity = expected;
+                    link.LastSquareQuantity = expected;
+                }
             }
 
             link.LastNopQuantity = product == null

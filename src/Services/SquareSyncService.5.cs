@@ -84,6 +84,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 
             //links with claimed groups still unsent hold back their fresh rows
             rows = await _linkService.GetUnsyncedStockChangesAsync();
+            linkByProductId = (await _linkService.GetLinksByIdsAsync(rows.Select(row => row.LinkId).Distinct().ToList())).ToDictionary(link => link.Id);
             var unresolved = rows.Where(row => row.BatchKey != null).Select(row => row.LinkId).ToHashSet();
 
             //unclaimed rows go out in chunks of links, oldest first; with a triggering link only its rows go

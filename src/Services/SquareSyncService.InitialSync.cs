@@ -65,6 +65,7 @@ public partial class SquareSyncService
 
             if (counters.RetryFromProductId.HasValue)
             {
+                state.InitialSyncLastProductId = counters.RetryFromProductId.Value - 1;
                 state.InitialSyncProcessed += counters.Created + counters.Linked;
                 state.InitialSyncRetries++;
 
@@ -101,7 +102,11 @@ public partial class SquareSyncService
             if (state.InitialSyncStatus == InitialSyncStatus.Done)
                 return;
 
-            await ExportChunkCoreAsync(settings, state, runResult, counters);
+            if (await ExportChunkCoreAsync(settings, state, runResult, counters))
+            {
+                state.InitialSyncStatus = InitialSyncStatus.Done;
+                state.InitialSyncFinishedUtc = DateTime.UtcNow;
+            }
             await SaveInitialSyncStateAsync(state);
 
             left = Math.Max(0, await CountExportableProductsAsync(settings) - state.InitialSyncProcessed);
