@@ -160,7 +160,7 @@ public class SyncTests
 
     #endregion
 
-    #region Sync now and the scheduled task (job 9)
+    #region Sync now and the scheduled task
 
     [Fact]
     public async Task SyncNowPushesStoreChangesAndPullsSquareCounts()
@@ -223,7 +223,7 @@ public class SyncTests
 
     #endregion
 
-    #region Store-side events (job 16)
+    #region Store-side events
 
     [Fact]
     public async Task StockChangeInTheStoreReachesSquareAndDeletingAProductDeactivatesItsLink()
@@ -269,7 +269,7 @@ public class SyncTests
 
     #endregion
 
-    #region Preview, initial sync, export new and unlink all (jobs 5, 6, 7)
+    #region Preview, initial sync, export new and unlink all
 
     private static int ToCreate(string html) => int.Parse(System.Text.RegularExpressions.Regex.Match(html, @"to create: (\d+)").Groups[1].Value);
 
@@ -333,7 +333,7 @@ public class SyncTests
 
     #endregion
 
-    #region Per link or product (job 13)
+    #region Per link or product
 
     [Fact]
     public async Task ExportProductCreatesTheItemAndLinksIt()
