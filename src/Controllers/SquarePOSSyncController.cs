@@ -118,28 +118,28 @@ public class SquarePOSSyncController : BaseAdminController
         var settings = await _syncService.LoadSettingsAsync();
         settings.Enabled = model.Enabled;
 
-        var tokenChanged = false;
+        var connectionChanged = false;
         if (settings.UseSandbox != model.UseSandbox)
         {
             settings.UseSandbox = model.UseSandbox;
-            tokenChanged = true;
+            connectionChanged = true;
         }
 
         var token = model.AccessToken?.Trim();
         if (!string.IsNullOrEmpty(token) && token != settings.AccessToken)
         {
             settings.AccessToken = token;
-            tokenChanged = true;
+            connectionChanged = true;
         }
 
         var locationId = model.LocationId?.Trim() ?? string.Empty;
         if (locationId != (settings.LocationId ?? string.Empty))
         {
             settings.LocationId = locationId;
-            tokenChanged = true;
+            connectionChanged = true;
         }
 
-        if (tokenChanged)
+        if (connectionChanged)
         {
             // The cached Square object maps are bound to the previous credentials.
             settings.ConnectedOnUtc = null;
@@ -155,7 +155,7 @@ public class SquarePOSSyncController : BaseAdminController
         await _settingService.SaveSettingAsync(settings, s => s.ConnectedOnUtc);
         await ClearSettingsCacheAsync();
 
-        return tokenChanged;
+        return connectionChanged;
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public class SquarePOSSyncController : BaseAdminController
         if (!ModelState.IsValid)
             return await ConfigurePageAsync();
 
-        var tokenChanged = await SaveConnectionSettingsAsync(model);
+        var connectionChanged = await SaveConnectionSettingsAsync(model);
 
         var settings = await _syncService.LoadSettingsAsync();
         settings.StockSyncMode = Enum.IsDefined(typeof(StockSyncMode), model.StockSyncModeId)
@@ -286,7 +286,7 @@ public class SquarePOSSyncController : BaseAdminController
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync(SquarePOSSyncDefaults.ResourcePrefix + "Settings.Saved"));
 
         // Verify the credentials right away, but only once a token is configured.
-        if (tokenChanged && !string.IsNullOrWhiteSpace(settings.AccessToken) && !string.IsNullOrWhiteSpace(settings.LocationId))
+        if (connectionChanged && !string.IsNullOrWhiteSpace(settings.AccessToken) && !string.IsNullOrWhiteSpace(settings.LocationId))
             await TestConnectionAndNotifyAsync();
 
         return await ConfigurePageAsync();
@@ -401,8 +401,7 @@ public class SquarePOSSyncController : BaseAdminController
         var message = string.Format(await GetResourceAsync("ExportNew.Result"),
             counters.Created, counters.Linked, counters.Skipped + counters.Failed, left);
 
-        var (message2, success) = await _modelFactory.FormatRunResultAsync(result, message);
-        message = message2;
+        (message, var success) = await _modelFactory.FormatRunResultAsync(result, message);
 
         if (success && counters.Failed == 0)
             _notificationService.SuccessNotification(message);

@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             {
                 return text;
             }
-            return $"{text[..maxLength]}{System.Environment.NewLine}...[truncated, total {text.Length} chars]";
+            return $"{text[..maxLength]}{Environment.NewLine}...[truncated, total {text.Length} chars]";
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     await _zendatraLogger.LogMessageAsync(
                         $"[{logType}/{logLevel}] ProductId={productId} Sku={sku} :: {message}" +
                         (string.IsNullOrEmpty(details) ? string.Empty :
-                            $"{System.Environment.NewLine}{Truncate(details, SquarePOSSyncDefaults.MaxDebugBodyLength)}"));
+                            $"{Environment.NewLine}{Truncate(details, SquarePOSSyncDefaults.MaxDebugBodyLength)}"));
                 }
 
                 var writeToDb = settings.LogMode switch

@@ -102,8 +102,7 @@ public class SquarePOSSyncStateService : ISquarePOSSyncStateService
 
             try
             {
-                var migrationRunner = _serviceProvider.GetRequiredService<IMigrationRunner>();
-                migrationRunner.Up(new StateSchemaMigration());
+                _serviceProvider.GetRequiredService<IMigrationRunner>().Up(new StateSchemaMigration());
                 _isTableVerified = true;
             }
             catch (Exception exception)

@@ -11,8 +11,10 @@ using Nop.Services.Catalog;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
 public partial class SquareSyncService {
-    private static readonly SemaphoreSlim _useLock = new(1, 1);
+    //run lock shared by the scheduled task, manual runs, event handlers and webhooks
+    private static readonly SemaphoreSlim _runLock = new(1, 1);
     private static readonly SemaphoreSlim _webhookLock = new(1, 1);
+    //set while a run holds the run lock, so store-side events it causes are not sent back
     private static readonly AsyncLocal<bool> _reentrant = new();
     private static readonly ConcurrentDictionary<string, DateTime> _webhookEventIds = new(StringComparer.Ordinal);
 
@@ -40,7 +42,7 @@ public partial class SquareSyncService {
         return;
       }
 
-      if (DateTime.UtcNow.Ticks < Interlocked.Read(ref f)) {
+      if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _eventBackoffUntilTicks)) {
         return; // A previous drain reported an unknown outcome; defer shared-item writes briefly.
       }
 
@@ -50,8 +52,8 @@ public partial class SquareSyncService {
         return;
       }
 
-      if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
-        Interlocked.Exchange(ref f, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
+      if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.EventLockWait)) {
+        Interlocked.Exchange(ref _eventBackoffUntilTicks, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
         return;
       }
 
@@ -75,12 +77,12 @@ public partial class SquareSyncService {
           SquareRunResult runResult = new();
           await FlushStockQueueCoreAsync(settings, true, runResult, eventLinkId: link.Id);
           if (runResult.OutcomeUnknown) {
-            Interlocked.Exchange(ref f, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
+            Interlocked.Exchange(ref _eventBackoffUntilTicks, (DateTime.UtcNow + SquarePOSSyncDefaults.EventBackoff).Ticks);
           }
         }
       } finally {
         _reentrant.Value = false;
-        _useLock.Release();
+        _runLock.Release();
       }
     }
 
@@ -236,7 +238,7 @@ public partial class SquareSyncService {
       SquarePOSSyncSettings settings = await LoadSettingsAsync();
       if (!string.IsNullOrEmpty(settings.WebhookSubscriptionId) && !string.IsNullOrWhiteSpace(settings.AccessToken)) {
         SquareResponse<SquareErrorResponse> response = await _httpClient.DeleteWebhookSubscriptionAsync(settings.WebhookSubscriptionId);
-        if (!response.IsSuccess && response.StatusCode != 404) {
+        if (!response.IsSuccess && response.StatusCode != StatusCodes.Status404NotFound) {
           await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error,
               "Failed to delete the Square webhook subscription " + settings.WebhookSubscriptionId + ": " + response.Error,
               details: response.FormatDetails());
@@ -291,7 +293,7 @@ public partial class SquareSyncService {
 
       foreach (string id in ids) {
         SquareResponse<SquareErrorResponse> response = await _httpClient.DeleteWebhookSubscriptionAsync(id);
-        if (!response.IsSuccess && response.StatusCode != 404) {
+        if (!response.IsSuccess && response.StatusCode != StatusCodes.Status404NotFound) {
           await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Warning,
               "Failed to delete the Square webhook subscription " + id + ": " + response.Error,
               details: response.FormatDetails());
@@ -320,8 +322,8 @@ public partial class SquareSyncService {
         // Anything that can reach the endpoint can send fake signatures; rate-limit this
         // warning so it can't flood the log table.
         long nowTicks = DateTime.UtcNow.Ticks;
-        long lastTicks = Interlocked.Read(ref e);
-        if (nowTicks - lastTicks >= 600000000L && Interlocked.CompareExchange(ref e, nowTicks, lastTicks) == lastTicks) {
+        long lastTicks = Interlocked.Read(ref _lastInvalidSignatureLogTicks);
+        if (nowTicks - lastTicks >= 600000000L && Interlocked.CompareExchange(ref _lastInvalidSignatureLogTicks, nowTicks, lastTicks) == lastTicks) {
           await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Warning,
               "A Square event notification has an invalid signature. Received: " + SquareHttpClient.MaskToken(signature) + " - if you recently changed the Plugin's Public store URL, re-register the webhook. Further occurrences are suppressed for 10 minutes.");
         }
@@ -360,7 +362,7 @@ public partial class SquareSyncService {
           return StatusCodes.Status200OK;
         }
 
-        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK; // another drain is running and will cover this change
         }
 
@@ -373,10 +375,10 @@ public partial class SquareSyncService {
           }
         } finally {
           _reentrant.Value = false;
-          _useLock.Release();
+          _runLock.Release();
         }
       } else if (webhookEvent.Type == SquarePOSSyncDefaults.WebhookEventCatalog && settings.PriceMaster == PriceMaster.Square) {
-        if (!await _useLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.WebhookLockWait)) {
           return StatusCodes.Status200OK;
         }
 
@@ -389,7 +391,7 @@ public partial class SquareSyncService {
           }
         } finally {
           _reentrant.Value = false;
-          _useLock.Release();
+          _runLock.Release();
         }
       }
 

@@ -237,8 +237,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 
                     var categoryId = SquareCatalogBuilder.GetFirstCategoryId(catalogObject.ItemData);
                     if (settings.ImportCategories && !string.IsNullOrEmpty(categoryId) &&
-                        categories.TryGetValue(categoryId, out var nopCategoryId))
-                        await _catalogBuilder.AddProductCategoryAsync(newProduct, await _catalogBuilder.EnsureCategoryAsync(nopCategoryId));
+                        categories.TryGetValue(categoryId, out var categoryName))
+                        await _catalogBuilder.AddProductCategoryAsync(newProduct, await _catalogBuilder.EnsureCategoryAsync(categoryName));
 
                     await _logService.LogAsync(SquareLogType.InitialSync, SquareLogLevel.Information,
                         $"Imported Square item {catalogObject.Id} with {newUnits.Count} units",
@@ -268,8 +268,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             }
 
             //newly linked variations may still need their stock because Square does not persist counts at creation
-            var pageVariations = await _linkService.GetActiveLinksByVariationIdsAsync(pageVariationIds);
-            var pendingStock = pageVariations
+            var pageLinks = await _linkService.GetActiveLinksByVariationIdsAsync(pageVariationIds);
+            var pendingStock = pageLinks
                 .Where(link => link.SyncStock && !link.SyncedQuantity.HasValue)
                 .ToList();
             if (pendingStock.Any())

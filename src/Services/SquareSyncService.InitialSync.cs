@@ -109,7 +109,7 @@ public partial class SquareSyncService
             }
             await SaveInitialSyncStateAsync(state);
 
-            left = Math.Max(0, await CountExportableProductsAsync(settings) - state.InitialSyncProcessed);
+            left = Math.Max(0, await CountExportableUnitsAsync(settings) - state.InitialSyncProcessed);
         });
 
         return (result, counters, left);
@@ -134,7 +134,7 @@ public partial class SquareSyncService
     /// Counts the nopCommerce units the initial export goes through; a product with too many combinations
     /// is left out, as the export skips it.
     /// </summary>
-    protected async Task<int> CountExportableProductsAsync(SquarePOSSyncSettings settings)
+    protected async Task<int> CountExportableUnitsAsync(SquarePOSSyncSettings settings)
     {
         return (await ReadNopUnitsAsync(settings.ExportOnlyPublished)).Count(unit => !unit.TooManyCombinations);
     }

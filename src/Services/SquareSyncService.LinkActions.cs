@@ -12,7 +12,7 @@ public partial class SquareSyncService
 {
     public virtual async Task<int?> UnlinkAllAsync()
     {
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
             return null;
 
         try
@@ -23,7 +23,7 @@ public partial class SquareSyncService
         }
         finally
         {
-            a.Release();
+            _runLock.Release();
         }
     }
 
@@ -149,7 +149,7 @@ public partial class SquareSyncService
 
     public virtual async Task<int?> UnlinkAsync(IList<SquareLink> links)
     {
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
             return null;
 
         try
@@ -169,7 +169,7 @@ public partial class SquareSyncService
         }
         finally
         {
-            a.Release();
+            _runLock.Release();
         }
     }
 

@@ -188,7 +188,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 
                 SquareResponse<CreateCatalogImageResponse> response;
 
-                await b.WaitAsync();
+                await _catalogWriteLock.WaitAsync();
                 try
                 {
                     response = await _httpClient.CreateCatalogImageAsync(new CreateCatalogImageRequest
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                 }
                 finally
                 {
-                    b.Release();
+                    _catalogWriteLock.Release();
                 }
 
                 if (!response.IsSuccess)

@@ -60,7 +60,7 @@ public partial class SquareSyncService
             return result;
         }
 
-        if (!await a.WaitAsync(manual ? SquarePOSSyncDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _runLock.WaitAsync(manual ? SquarePOSSyncDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -68,7 +68,7 @@ public partial class SquareSyncService
 
         try
         {
-            c.Value = true;
+            _reentrant.Value = true;
 
             await RunStepAsync(result, SquareLogType.InitialSync, "Eerste-keer-synchronisatie",
                 async () => await RunInitialSyncChunkCoreAsync(settings, result));
@@ -109,8 +109,8 @@ public partial class SquareSyncService
         }
         finally
         {
-            c.Value = false;
-            a.Release();
+            _reentrant.Value = false;
+            _runLock.Release();
         }
 
         return result;
@@ -141,13 +141,13 @@ public partial class SquareSyncService
             result.Errors.Add(connectionError);
             return result;
         }
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
         }
 
-        c.Value = true;
+        _reentrant.Value = true;
 
         try
         {
@@ -163,8 +163,8 @@ public partial class SquareSyncService
         }
         finally
         {
-            c.Value = false;
-            a.Release();
+            _reentrant.Value = false;
+            _runLock.Release();
         }
 
         return result;
@@ -533,7 +533,7 @@ public partial class SquareSyncService
     /// </summary>
     public virtual async Task<bool> ResetInitialSyncAsync()
     {
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
             return false;
 
         try
@@ -554,7 +554,7 @@ public partial class SquareSyncService
         }
         finally
         {
-            a.Release();
+            _runLock.Release();
         }
     }
     #endregion

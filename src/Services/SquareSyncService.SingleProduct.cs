@@ -65,13 +65,13 @@ public partial class SquareSyncService
             return result;
         }
 
-        if (!await a.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
+        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
         }
 
-        c.Value = true;
+        _reentrant.Value = true;
 
         try
         {
@@ -87,8 +87,8 @@ public partial class SquareSyncService
         }
         finally
         {
-            c.Value = false;
-            a.Release();
+            _reentrant.Value = false;
+            _runLock.Release();
         }
 
         foreach (var counter in counters)

@@ -15,7 +15,6 @@ using Nop.Services.Localization;
 using Nop.Services.Logging;
 using System.Security.Cryptography;
 using System.Text;
-using DirectoryCurrency = Nop.Services.Directory.ICurrencyService;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 {
@@ -24,7 +23,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         public SquareSyncService(
             CurrencySettings currencySettings,
             ZENDATRALogger zendatraLogger,
-            DirectoryCurrency currencyService,
+            ICurrencyService currencyService,
             IHttpContextAccessor httpContextAccessor,
             ILocalizationService localizationService,
             ILogger logger,
@@ -65,7 +64,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
 
         protected readonly CurrencySettings _currencySettings;
         protected readonly ZENDATRALogger _zendatraLogger;
-        protected readonly DirectoryCurrency _currencyService;
+        protected readonly ICurrencyService _currencyService;
         protected readonly IHttpContextAccessor _httpContextAccessor;
         protected readonly ILocalizationService _localizationService;
         protected readonly ILogger _logger;
@@ -86,14 +85,10 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         private static long _lastWriteRequestTicks;
         private static long _lastFullSyncTicks;
 
-        //run lock shared by the scheduled task, manual runs, event handlers and webhooks
-        private static SemaphoreSlim a => _useLock;
         //serializes catalog upserts and image uploads
-        private static readonly SemaphoreSlim b = new(1, 1);
-        //set while a run holds the run lock, so store-side events it causes are not sent back
-        private static AsyncLocal<bool> c => _reentrant;
-        private static long e;
-        private static long f;
+        private static readonly SemaphoreSlim _catalogWriteLock = new(1, 1);
+        private static long _lastInvalidSignatureLogTicks;
+        private static long _eventBackoffUntilTicks;
 
         protected async Task<string> GetResourceAsync(string key)
         {
@@ -205,7 +200,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// The whole Square catalog of items, read through the static cache.
+        /// The Square catalog items present at the connected location, read through the static cache.
         /// </summary>
         protected async Task<SquareCatalogSnapshot> GetSquareSnapshotAsync(SquarePOSSyncSettings settings)
         {
@@ -237,7 +232,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                 idempotencyKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(idempotencyScope + "|" + json))).ToLowerInvariant();
             }
 
-            await b.WaitAsync();
+            await _catalogWriteLock.WaitAsync();
             try
             {
                 return await _httpClient.BatchUpsertCatalogObjectsAsync(new BatchUpsertCatalogObjectsRequest
@@ -248,7 +243,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             }
             finally
             {
-                b.Release();
+                _catalogWriteLock.Release();
             }
         }
 
