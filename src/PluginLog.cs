@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <summary>
         /// Gets a release date as NopCommerce version (compatibility)
         /// </summary>
-        public static System.DateTime NopCommerceReleaseDate => new(2025, 10, 20);
+        public static DateTime NopCommerceReleaseDate => new(2025, 10, 20);
         #endregion
     }
 }

@@ -27,9 +27,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Catalog;
-using Nop.Services.Configuration;
 using Nop.Services.Directory;
-using Nop.Services.Media;
 using Nop.Web.Areas.Admin.Models.Common;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
@@ -142,7 +140,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
 
                 showDebugInfo = false,
                 SerialNumber = string.Empty,
-                Version = 101
+                Version = PluginLog.ReleaseVersion
             });
 
             if (!_widgetSettings.ActiveWidgetSystemNames.Contains(SquarePOSSyncDefaults.SystemName))
@@ -202,15 +200,15 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public override async Task UpdateAsync(string currentVersion, string targetVersion)
         {
             var settings = await _settingService.LoadSettingAsync<SquarePOSSyncSettings>();
-            if (settings.Version < 101)
+            if (settings.Version < PluginLog.ReleaseVersion)
             {
-                settings.Version = 101;
+                settings.Version = PluginLog.ReleaseVersion;
                 await _settingService.SaveSettingAsync(settings, setting => setting.Version);
                 await _settingService.ClearCacheAsync();
             }
 
             await InstallScheduleTaskAsync();
-            await MelveVo.Plugin.Misc.SquarePOSSync.Logger.InstallLocaleResources.UpdateAsync();
+            await Logger.InstallLocaleResources.UpdateAsync();
             await base.UpdateAsync(currentVersion, targetVersion);
         }
         #region Properties

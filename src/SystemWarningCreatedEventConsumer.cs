@@ -12,15 +12,15 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
     {
         #region Fields
 
-        private readonly TestDataPlugin _TestDatalugin;
+        private readonly TestDataPlugin _testDataPlugin;
 
         #endregion
 
         #region Ctor
 
-        public SystemWarningCreatedEventConsumer(TestDataPlugin TestDatalugin)
+        public SystemWarningCreatedEventConsumer(TestDataPlugin testDataPlugin)
         {
-            _TestDatalugin = TestDatalugin;
+            _testDataPlugin = testDataPlugin;
         }
         #endregion
 
@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <param name="eventMessage">Event</param>
         public async Task HandleEventAsync(SystemWarningCreatedEvent eventMessage)
         {
-            var messageAboutLicence = await _TestDatalugin.GetMessageAboutLicenceAsync();
+            var messageAboutLicence = await _testDataPlugin.GetMessageAboutLicenceAsync();
 
             if (string.IsNullOrEmpty(messageAboutLicence))
                 return;

@@ -24,14 +24,14 @@ public class RuleTests
         _store = store;
     }
 
-    private Task<T> SyncAsync<T>(Func<SquareSyncService, SquareLinkService, Task<T>> action)
+    private Task<T> WithServicesAsync<T>(Func<SquareSyncService, SquareLinkService, Task<T>> action)
     {
         return _store.InScopeAsync(provider => action(provider.GetRequiredService<SquareSyncService>(), provider.GetRequiredService<SquareLinkService>()));
     }
 
     private Task<SquareLink> ExportAsync(Product product)
     {
-        return SyncAsync(async (sync, links) =>
+        return WithServicesAsync(async (sync, links) =>
         {
             await sync.ExportProductAsync(product.Id);
             return (await links.GetLinksByProductAsync(product.Id)).SingleOrDefault();
@@ -49,7 +49,7 @@ public class RuleTests
 
     private Task QueueAsync(SquareLink link, params (StockChangeType Type, int Quantity)[] rows)
     {
-        return SyncAsync(async (_, links) =>
+        return WithServicesAsync(async (_, links) =>
         {
             foreach (var (type, quantity) in rows)
                 await links.InsertStockChangeAsync(new SquareStockChange { LinkId = link.Id, ChangeType = type, Quantity = quantity, CreatedOnUtc = DateTime.UtcNow });
@@ -84,7 +84,7 @@ public class RuleTests
         Assert.Equal(6, await _store.SquareCountAsync(adjustLink.SquareVariationId));
         Assert.StartsWith("RULE-COAL-2: +1" + Environment.NewLine + Environment.NewLine, await LastStockLogAsync(adjusted));
 
-        var left = await SyncAsync((_, links) => links.GetStockChangesByLinksAsync(new[] { countLink.Id, adjustLink.Id }));
+        var left = await WithServicesAsync((_, links) => links.GetStockChangesByLinksAsync(new[] { countLink.Id, adjustLink.Id }));
         Assert.Empty(left);
     }
 
@@ -129,10 +129,10 @@ public class RuleTests
             await _store.CreateProductAsync("Rule sku nop twice 2", "RULE-SKU-N", 5m, 1);
             await _store.ConnectAsync(); //clears the cached Square catalog
 
-            var exportPreview = await SyncAsync((sync, _) => sync.PreviewAsync(true));
+            var exportPreview = await WithServicesAsync((sync, _) => sync.PreviewAsync(true));
             Assert.Contains("SKU RULE-SKU-S is used by 2 Square variations.", exportPreview.SkipReasons);
             Assert.Contains("SKU RULE-SKU-N is used by 2 nopCommerce products or combinations.", exportPreview.SkipReasons);
-            var importPreview = await SyncAsync((sync, _) => sync.PreviewAsync(false));
+            var importPreview = await WithServicesAsync((sync, _) => sync.PreviewAsync(false));
             Assert.Contains(importPreview.SkipReasons, reason => reason.Contains("RULE-SKU-S", StringComparison.OrdinalIgnoreCase) && reason.Contains("2 Square variations"));
             Assert.Contains("SKU RULE-SKU-N is used by 2 nopCommerce products or combinations.", importPreview.SkipReasons);
 
@@ -177,19 +177,19 @@ public class RuleTests
 
             //Square refuses every change for a variation it does not hold
             link.SquareVariationId = "GONE" + variationId;
-            await SyncAsync(async (_, links) => { await links.UpdateLinkAsync(link); return true; });
+            await WithServicesAsync(async (_, links) => { await links.UpdateLinkAsync(link); return true; });
             await AdjustStockAsync(product, -1);
 
-            async Task<(SquareLink Link, IList<SquareStockChange> Rows)> StateAsync() => await SyncAsync(async (_, links) =>
+            async Task<(SquareLink Link, IList<SquareStockChange> Rows)> StateAsync() => await WithServicesAsync(async (_, links) =>
                 (await links.GetLinkByIdAsync(link.Id), await links.GetStockChangesByLinksAsync(new[] { link.Id })));
 
             for (var run = 1; run < SquarePOSSyncDefaults.MaxStockAttempts; run++)
-                await SyncAsync((sync, _) => sync.RunAsync(true));
+                await WithServicesAsync((sync, _) => sync.RunAsync(true));
             var (retried, rows) = await StateAsync();
             Assert.Equal(SquarePOSSyncDefaults.MaxStockAttempts - 1, Assert.Single(rows).Attempts);
             Assert.DoesNotContain(SquarePOSSyncDefaults.StockGivenUpErrorPrefix, retried.LastError ?? "");
 
-            await SyncAsync((sync, _) => sync.RunAsync(true));
+            await WithServicesAsync((sync, _) => sync.RunAsync(true));
             var (givenUp, givenUpRows) = await StateAsync();
             Assert.Empty(givenUpRows);
             Assert.StartsWith(SquarePOSSyncDefaults.StockGivenUpErrorPrefix, givenUp.LastError);
@@ -197,13 +197,13 @@ public class RuleTests
             //no more adjustments are queued for it, and a later failure keeps the marker
             await AdjustStockAsync(product, -1);
             Assert.Empty((await StateAsync()).Rows);
-            await SyncAsync((sync, _) => sync.PushStockAsync(new[] { givenUp }));
+            await WithServicesAsync((sync, _) => sync.PushStockAsync(new[] { givenUp }));
             var kept = (await StateAsync()).Link;
             Assert.StartsWith(SquarePOSSyncDefaults.StockGivenUpErrorPrefix, kept.LastError);
 
             //a successful physical count clears it
             kept.SquareVariationId = variationId;
-            await SyncAsync(async (sync, links) =>
+            await WithServicesAsync(async (sync, links) =>
             {
                 await links.UpdateLinkAsync(kept);
                 return await sync.PushStockAsync(new[] { kept });

@@ -11,7 +11,7 @@ using Xunit;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Tests;
 
 /// <summary>
-/// Jobs 8 (register / remove the Square webhook) and 17 (the webhook endpoint)
+/// Registering and removing the Square webhook, and the webhook endpoint
 /// </summary>
 [Collection("Store")]
 public class WebhookTests
@@ -68,7 +68,7 @@ public class WebhookTests
             Assert.Equal(settings.WebhookNotificationUrl, (string)subscription["notification_url"]);
             Assert.Contains(settings.WebhookNotificationUrl, html);
 
-            //the stored URL is one the store routes: a post to its path reaches the webhook (403 for no signature)
+            //the stored URL is one the store routes: a post to its path reaches the webhook (403 for a wrong signature)
             var response = await PostEventAsync("{}", "x");
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
             Assert.Equal(new Uri(settings.WebhookNotificationUrl).AbsolutePath, response.RequestMessage!.RequestUri!.AbsolutePath);

@@ -2,7 +2,7 @@ using System;
 
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Domain {
 	/// <summary>
-	/// Represents the saved progress of the plugin-driven Square -&gt; nopCommerce initial sync.
+	/// Represents the saved progress of the plugin-driven initial sync (Square -&gt; nopCommerce import or nopCommerce -&gt; Square export).
 	/// Persisted in the existing SquarePOSSync state table so the background process can resume
 	/// safely after restarts or worker failures.
 	/// </summary>
@@ -13,12 +13,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Domain {
 		public DateTime? InitialSyncFinishedUtc { get; set; }
 
 		/// <summary>
-		/// Square Search Catalog Items pagination cursor from prior batch.
+		/// Square catalog list pagination cursor of the import, from the prior batch.
 		/// </summary>
 		public string InitialSyncCursor { get; set; }
 
 		/// <summary>
-		/// Highest linked nopCommerce product id processed in import fallback mode.
+		/// Highest nopCommerce product id processed by the export batches; the next batch resumes after it.
 		/// </summary>
 		public int InitialSyncLastProductId { get; set; }
 		public int InitialSyncProcessed { get; set; }

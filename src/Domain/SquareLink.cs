@@ -52,12 +52,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Domain
 		public int? LastSquareQuantity { get; set; }
 
 		/// <summary>
-		/// Price value last pushed to Square and confirmed accepted.
+		/// Price last synced: pushed to Square and accepted, or taken from Square when Square keeps the prices.
 		/// </summary>
 		public decimal? SyncedPrice { get; set; }
 
 		/// <summary>
-		/// Set when an outbound price push fails. Cleared on success.
+		/// Set while the price waits to be pushed to Square. Cleared once pushed, or after the last allowed attempt fails.
 		/// </summary>
 		public bool PriceDirty { get; set; }
 

@@ -11,6 +11,6 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Domain
 		public string Name { get; set; }
 		public string Value { get; set; }
 
-		public System.DateTime UpdatedOnUtc { get; set; }
+		public DateTime UpdatedOnUtc { get; set; }
 	}
 }

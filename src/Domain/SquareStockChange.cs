@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Domain
 		public int Quantity { get; set; }
 
 		/// <summary>
-		/// Key grouping related stock change events. Null for manual adjustments.
+		/// Idempotency key of the send batch that claimed the row; null while the row is unclaimed.
 		/// </summary>
 		public string BatchKey { get; set; }
 

@@ -274,7 +274,7 @@ public class SquareModelFactory
         return models;
     }
 
-    public virtual async Task<ProductPanelModel> PrepareProductPanelModelAsync(Nop.Core.Domain.Catalog.Product product)
+    public virtual async Task<ProductPanelModel> PrepareProductPanelModelAsync(Product product)
     {
         var settings = await _syncService.LoadSettingsAsync();
         var links = await _linkService.GetLinksByProductAsync(product.Id);

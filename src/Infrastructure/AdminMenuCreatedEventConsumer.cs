@@ -39,9 +39,9 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Infrastructure
             if (!await _permissionService.AuthorizeAsync(SquarePOSSyncDefaults.ConfigurePermissionProviderPermissionName))
                 return;
 
-            var miscNode = eventMessage.RootMenuItem;
+            var rootNode = eventMessage.RootMenuItem;
 
-            var companyNode = miscNode.ChildNodes.FirstOrDefault(x => x.SystemName == SquarePOSSyncDefaults.MiscMenuItemSystemName);
+            var companyNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == SquarePOSSyncDefaults.MiscMenuItemSystemName);
             if (companyNode is null)
             {
                 companyNode = new AdminMenuItem
@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Infrastructure
                     Title = SquarePOSSyncDefaults.MiscMenuItemSystemName,
                     IconClass = SquarePOSSyncDefaults.MenuItemIconClass,
                 };
-                miscNode.ChildNodes.Add(companyNode);
+                rootNode.ChildNodes.Add(companyNode);
             }
 
             var pluginMenuItem = new AdminMenuItem

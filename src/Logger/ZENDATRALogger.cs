@@ -33,7 +33,7 @@ public class ZENDATRALogger
 
     /// <summary>
     /// Gets the active log file path, resolving the location on first use. The folder is
-    /// the plugin's <see cref="MelveVo.Plugin.Misc.SquarePOSSync.PluginLog.SystemName"/> with the
+    /// the plugin's <see cref="PluginLog.SystemName"/> with the
     /// leading company prefix removed.
     /// </summary>
     /// <returns>The absolute log file path.</returns>
@@ -41,7 +41,7 @@ public class ZENDATRALogger
     {
         if (_logFilePath == null)
         {
-            var pluginFolder = MelveVo.Plugin.Misc.SquarePOSSync.PluginLog.SystemName.Replace("MelveVo.", string.Empty);
+            var pluginFolder = PluginLog.SystemName.Replace("MelveVo.", string.Empty);
             if (pluginFolder.Length == 0)
             {
                 pluginFolder = "Plugin";

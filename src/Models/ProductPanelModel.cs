@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Models;
 /// <summary>
 /// View model for the "Square POS Sync" panel embedded in the nopCommerce product
 /// edit page: links list plus eligibility/connection flags that drive the
-/// Add Link button.
+/// Export to Square button.
 /// </summary>
 public record ProductPanelModel : BaseNopModel
 {
@@ -29,7 +29,7 @@ public record ProductPanelModel : BaseNopModel
     /// <summary>Gets or sets the existing Square links rendered as the panel's list.</summary>
     public IList<LinkModel> Links { get; set; }
 
-    /// <summary>Gets or sets a value indicating whether the Add Link flow must prompt the user for a variation choice.</summary>
+    /// <summary>Gets or sets a value indicating whether the product or one of its combinations has no link yet.</summary>
     public bool HasUnlinkedUnits { get; set; }
 
     /// <summary>Gets or sets the localized reason when the product is not eligible for linking; null when eligible.</summary>
@@ -41,7 +41,7 @@ public record ProductPanelModel : BaseNopModel
     /// <summary>Gets or sets the localized setup guidance shown when the plugin is not configured.</summary>
     public string NotConfiguredMessage { get; set; }
 
-    /// <summary>Gets or sets the cached log-entry count for the per-product Show Logs page (0 - Show Logs button hidden).</summary>
+    /// <summary>Gets or sets the log-entry count for the per-product Show Logs page (0 - Show Logs button hidden).</summary>
     public int LogCount { get; set; }
 
     /// <summary>Gets or sets the licence-recheck warning, null when no warning should render.</summary>
