@@ -73,8 +73,8 @@ public partial class SquareSyncService
         {
             var product = await _productService.GetProductByIdAsync(productId);
             var itemIds = (await _linkService.GetLinksByProductAsync(productId))
-            .Where(i => i.Active && !string.IsNullOrEmpty(i.SquareItemId))
-            .Select(i => i.SquareItemId)
+            .Where(link => link.Active && !string.IsNullOrEmpty(link.SquareItemId))
+            .Select(link => link.SquareItemId)
             .Distinct()
             .ToList();
             if (product == null || !itemIds.Any())
@@ -177,11 +177,11 @@ public partial class SquareSyncService
     {
         return await RunManualAsync(async (settings, result) =>
         {
-            var inactive = links.Where(j => !j.Active && !string.IsNullOrEmpty(j.SquareVariationId)).ToList();
+            var inactive = links.Where(link => !link.Active && !string.IsNullOrEmpty(link.SquareVariationId)).ToList();
             if (!inactive.Any())
                 return;
 
-            var response = await _httpClient.BatchRetrieveCatalogObjectsAsync(inactive.Select(k => k.SquareVariationId!).ToList(), includeRelatedObjects: false);
+            var response = await _httpClient.BatchRetrieveCatalogObjectsAsync(inactive.Select(link => link.SquareVariationId!).ToList(), includeRelatedObjects: false);
             if (!response.IsSuccess)
                 throw new SquareSyncException(SquarePOSSyncDefaults.SquareRelinkDeniedErrorMessage + response.Error, response.FormatDetails(), response.OutcomeUnknown);
 
@@ -214,7 +214,7 @@ public partial class SquareSyncService
                 }
             }
 
-            var stockIds = relinked.Where(l => l.SyncStock).Select(m => m.SquareVariationId).ToList();
+            var stockIds = relinked.Where(link => link.SyncStock).Select(link => link.SquareVariationId).ToList();
             if (stockIds.Any() && IsSquareToNop(settings))
                 await PullSquareStockCoreAsync(settings, stockIds, absolute: false, new SquareRunResult());
         });

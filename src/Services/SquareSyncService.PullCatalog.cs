@@ -26,9 +26,9 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         #region Utilities
 
         /// <summary>
-        /// Pulls the whole Square catalog (delta since <c>LastCatalogPullUtc</c>) and updates the switch-direction
-        /// fields of the linked rows — prices when Square is the price master, archive state, version and SKU — and
-        /// finally logs a summary of the price changes applied.
+        /// Pulls the Square item variations changed since <c>LastCatalogPullUtc</c> and updates the linked rows:
+        /// deactivates links to deleted variations, mirrors version and SKU, applies the prices when Square is the
+        /// price master, and finally logs a summary of the price changes applied.
         /// </summary>
         protected async Task PullSquareCatalogCoreAsync(SquarePOSSyncSettings settings, SquareRunResult result)
         {
@@ -160,7 +160,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Adds a nop product to the pending-create set, creating its bucket only if absent.
+        /// Adds an export unit to its product's bucket in the pending-create set, creating its bucket only if absent.
         /// </summary>
         protected static void AddToCreate(IDictionary<int, (Product Product, List<ExportUnit> Units)> toCreate, Product product, ExportUnit unit)
         {
@@ -174,7 +174,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Uploads the product's first picture as a Square catalog image against the product's item, serialized by the image limiter.
+        /// Uploads the product's first picture as a Square catalog image against the product's item, serialized by the catalog write lock.
         /// A failed upload is not fatal and is only logged.
         /// </summary>
         protected async Task<bool> UploadProductPictureAsync(Product product, string itemId)

@@ -25,7 +25,7 @@ public partial class SquareSyncService
         var linkTargets = new List<(Product product, ExportUnit unit, CatalogObject item, CatalogObject variation)>();
         var createByProduct = new Dictionary<int, (Product product, List<ExportUnit> units)>();
         //warnings staged per product and logged after the loop
-        var pendingWarnings = new List<(int productId, string additionalData, string message)>();
+        var pendingWarnings = new List<(int productId, string sku, string message)>();
         foreach (var product in products)
         {
             var combinations = await _productAttributeService.GetAllProductAttributeCombinationsAsync(product.Id);
@@ -123,9 +123,9 @@ public partial class SquareSyncService
             }
         }
 
-        foreach (var (productId, additionalData, warningMessage) in pendingWarnings)
+        foreach (var (productId, sku, warningMessage) in pendingWarnings)
             await _logService.LogAsync(SquareLogType.InitialSync, SquareLogLevel.Warning,
-                $"Skipped: {warningMessage}", null, productId, additionalData);
+                $"Skipped: {warningMessage}", null, productId, sku);
 
         var createLinks = new List<SquareLink>();
         var linkRows = new List<SquareLink>();
@@ -159,7 +159,7 @@ public partial class SquareSyncService
                 null, product.Id, unit.Sku);
         }
 
-        var names = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+        var categoryIdsByName = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
         var categoryNames = new Dictionary<int, string>();
         if (settings.ExportCategories && createByProduct.Any())
         {
@@ -170,7 +170,7 @@ public partial class SquareSyncService
                     categoryNames[product.Id] = categoryName;
             }
 
-            names = new Dictionary<string, string>(await EnsureSquareCategoriesAsync(categoryNames.Values.ToList(), idempotencyScope),
+            categoryIdsByName = new Dictionary<string, string>(await EnsureSquareCategoriesAsync(categoryNames.Values.ToList(), idempotencyScope),
                 StringComparer.InvariantCultureIgnoreCase);
         }
 
@@ -180,7 +180,7 @@ public partial class SquareSyncService
         var pendingCost = 0;
         foreach (var (product, units) in createByProduct.Values)
         {
-            var categoryId = categoryNames.TryGetValue(product.Id, out var categoryName) ? names.GetValueOrDefault(categoryName) : null;
+            var categoryId = categoryNames.TryGetValue(product.Id, out var categoryName) ? categoryIdsByName.GetValueOrDefault(categoryName) : null;
             var item = _catalogBuilder.BuildItem(product, units, categoryId, settings.LocationId, settings.LocationCurrency);
             var cost = 1 + units.Count;
             if (pending.Any() && pendingCost + cost > SquarePOSSyncDefaults.UpsertObjectsPerBatch)

@@ -31,8 +31,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     : new Dictionary<int, ProductAttributeCombination>();
 
                 var linkIds = links.Select(link => link.Id).ToList();
-                var allBatches = await _linkService.GetStockChangesByLinksAsync(linkIds);
-                var batchesByLink = allBatches.GroupBy(change => change.LinkId).ToDictionary(group => group.Key, group => group.ToList());
+                var allChanges = await _linkService.GetStockChangesByLinksAsync(linkIds);
+                var changesByLink = allChanges.GroupBy(change => change.LinkId).ToDictionary(group => group.Key, group => group.ToList());
 
                 foreach (var link in links)
                 {
@@ -43,11 +43,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     if (link.CombinationId > 0 && !combinations.TryGetValue(link.CombinationId, out combination))
                         continue;
 
-                    var batches = batchesByLink.TryGetValue(link.Id, out var linkBatches)
-                        ? linkBatches
+                    var pending = changesByLink.TryGetValue(link.Id, out var linkChanges)
+                        ? linkChanges
                         : new List<SquareStockChange>();
 
-                    if (await EnqueueForLinkCoreAsync(link, product, combination, batches))
+                    if (await EnqueueForLinkCoreAsync(link, product, combination, pending))
                         processed++;
                 }
 

@@ -245,9 +245,9 @@ public partial class SquareSyncService
                     AddPreviewRow(model, skip, tooMany, unit.ProductId, unit.ProductName, unit.Sku);
                     continue;
                 }
-                if (linkedUnits.TryGetValue((unit.ProductId, unit.CombinationId), out var isManual))
+                if (linkedUnits.TryGetValue((unit.ProductId, unit.CombinationId), out var isActive))
                 {
-                    if (isManual)
+                    if (isActive)
                         model.AlreadyLinked++;
                     else
                         AddPreviewRow(model, skip, excluded, unit.ProductId, unit.ProductName, unit.Sku);
@@ -363,7 +363,7 @@ public partial class SquareSyncService
                     continue;
                 }
 
-                int squareCount = snapshot.BySku.TryGetValue(sku, out var s) ? s.Count : 1;
+                int squareCount = snapshot.BySku.TryGetValue(sku, out var squareMatches) ? squareMatches.Count : 1;
                 if (squareCount > 1)
                 {
                     AddPreviewRow(model, skip,
@@ -372,8 +372,8 @@ public partial class SquareSyncService
                     continue;
                 }
 
-                var sameSku = nopBySku.TryGetValue(sku, out var sl)
-                    ? sl
+                var sameSku = nopBySku.TryGetValue(sku, out var nopMatches)
+                    ? nopMatches
                     : new List<NopUnitInfo>();
 
                 if (sameSku.Count > 1)
@@ -480,9 +480,9 @@ public partial class SquareSyncService
 
         var settings = await LoadSettingsAsync();
 
-        var noConnection = await GetConnectionErrorAsync(settings);
-        if (noConnection != null)
-            return noConnection;
+        var connectionError = await GetConnectionErrorAsync(settings);
+        if (connectionError != null)
+            return connectionError;
 
         var state = await LoadInitialSyncStateAsync();
 

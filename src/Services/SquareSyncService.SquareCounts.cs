@@ -133,8 +133,8 @@ public partial class SquareSyncService
         }
 
         await _logService.LogAsync(
-            Domain.SquareLogType.Stock,
-            Domain.SquareLogLevel.Information,
+            SquareLogType.Stock,
+            SquareLogLevel.Information,
             $"{changes.Count} stock changes synced",
             string.Join(Environment.NewLine, lines) + Environment.NewLine + Environment.NewLine + details,
             changes.Count == 1 ? changes[0].Link.ProductId : 0,

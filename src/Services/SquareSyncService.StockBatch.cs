@@ -14,7 +14,7 @@ public partial class SquareSyncService
     /// <param name="settings">Synchronization settings</param>
     /// <param name="rows">Pending stock-change rows sharing one idempotency key</param>
     /// <param name="links">Links mapped by link id</param>
-    /// <param name="eventPath">True when called from the webhook event path</param>
+    /// <param name="eventPath">True when called from a store stock-change event (one direct send)</param>
     /// <param name="resend">True when re-sending an earlier batch</param>
     /// <param name="result">Accumulates processed and failed counts</param>
     protected async Task SendStockBatchAsync(SquarePOSSyncSettings settings,
@@ -26,9 +26,8 @@ public partial class SquareSyncService
         var occurredAt = rows.Min(row => row.SentOnUtc) ?? DateTime.UtcNow;
 
         //build one change per link; rows of unknown links or without a change are removed
-        var changes = new List<(SquareLink link, InventoryChange change, bool immutable, int loss, List<SquareStockChange> linkRows)>();
+        var changes = new List<(SquareLink link, InventoryChange change, bool isPhysicalCount, int quantity, List<SquareStockChange> linkRows)>();
         var stranded = new List<SquareStockChange>();
-        var lossAgeBasis = occurredAt;
         foreach (var group in rows.GroupBy(row => row.LinkId).OrderBy(group => group.Min(row => row.Id)))
         {
             var linkRows = group.OrderBy(row => row.Id).ToList();
@@ -40,7 +39,7 @@ public partial class SquareSyncService
                 continue;
             }
 
-            var (change, immutable, loss) = BuildInventoryChange(settings, link, linkRows, lossAgeBasis);
+            var (change, isPhysicalCount, quantity) = BuildInventoryChange(settings, link, linkRows, occurredAt);
 
             if (change == null)
             {
@@ -49,7 +48,7 @@ public partial class SquareSyncService
                 continue;
             }
 
-            changes.Add((link, change, immutable, loss, linkRows));
+            changes.Add((link, change, isPhysicalCount, quantity, linkRows));
         }
 
         await _linkService.DeleteStockChangesAsync(stranded);

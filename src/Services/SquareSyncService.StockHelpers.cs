@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
 public partial class SquareSyncService
 {
-    protected async System.Threading.Tasks.Task<IList<(CatalogObject Item, CatalogObject Variation)>> SearchVariationsBySkuAsync(SquarePOSSyncSettings settings, string sku)
+    protected async Task<IList<(CatalogObject Item, CatalogObject Variation)>> SearchVariationsBySkuAsync(SquarePOSSyncSettings settings, string sku)
     {
         var skuKey = SquareCatalogBuilder.GetSkuKey(sku);
         var matches = new List<(CatalogObject Item, CatalogObject Variation)>();
@@ -90,7 +90,7 @@ public partial class SquareSyncService
             .ToDictionary(g => g.Key, g => g.ToList());
     }
 
-    protected async System.Threading.Tasks.Task<(Product Product, ProductAttributeCombination Combination)> GetLinkEntitiesAsync(SquareLink link)
+    protected async Task<(Product Product, ProductAttributeCombination Combination)> GetLinkEntitiesAsync(SquareLink link)
     {
         var product = await _productService.GetProductByIdAsync(link.ProductId);
 
@@ -105,7 +105,7 @@ public partial class SquareSyncService
         return (product, combination);
     }
 
-    protected async System.Threading.Tasks.Task<string> ApplyNopDeltaAsync(SquarePOSSyncSettings settings, Product product, ProductAttributeCombination combination, int delta, string reason)
+    protected async Task<string> ApplyNopDeltaAsync(SquarePOSSyncSettings settings, Product product, ProductAttributeCombination combination, int delta, string reason)
     {
         if (delta == 0)
             return null;
@@ -149,13 +149,11 @@ public partial class SquareSyncService
     /// <summary>
     /// Nop's current quantity for a unit, with the combination row read fresh from the database.
     /// </summary>
-    protected async System.Threading.Tasks.Task<int?> GetCurrentAvailableQuantityAsync(Product product, ProductAttributeCombination combination)
+    protected async Task<int?> GetCurrentAvailableQuantityAsync(Product product, ProductAttributeCombination combination)
     {
         if (combination != null)
         {
-            var freshCombination = await _combinationRepository.GetByIdAsync(combination.Id, getCacheKey: null, includeDeleted: true);
-
-            combination = freshCombination ?? combination;
+            combination = await _combinationRepository.GetByIdAsync(combination.Id, getCacheKey: null, includeDeleted: true) ?? combination;
         }
 
         return await _linkService.GetAvailableQuantityAsync(product, combination);
@@ -164,7 +162,7 @@ public partial class SquareSyncService
     /// <summary>
     /// Moves one unit to an absolute Square count by applying the difference.
     /// </summary>
-    protected async System.Threading.Tasks.Task<string> SetNopQuantityAsync(SquarePOSSyncSettings settings, Product product, ProductAttributeCombination combination, int quantity, string reason)
+    protected async Task<string> SetNopQuantityAsync(SquarePOSSyncSettings settings, Product product, ProductAttributeCombination combination, int quantity, string reason)
     {
         var current = await _linkService.GetAvailableQuantityAsync(product, combination);
 
@@ -178,7 +176,7 @@ public partial class SquareSyncService
     /// Deactivates the mapping of a variation that was deleted in Square and drops its unsent stock
     /// changes. The nop product is not deleted.
     /// </summary>
-    protected async System.Threading.Tasks.Task DeactivateDeletedInSquareAsync(SquareLink link)
+    protected async Task DeactivateDeletedInSquareAsync(SquareLink link)
     {
         // The caller may hold a stale link, so the stored one is read again first.
         var freshLink = await _linkService.GetLinkByIdAsync(link.Id);
@@ -200,7 +198,7 @@ public partial class SquareSyncService
     /// Queues an adjustment only when nop's current count differs from the count Square is
     /// expected to hold after the pending changes.
     /// </summary>
-    protected async System.Threading.Tasks.Task<bool> EnqueueForLinkCoreAsync(SquareLink link, Product product, ProductAttributeCombination combination, IList<SquareStockChange> pending)
+    protected async Task<bool> EnqueueForLinkCoreAsync(SquareLink link, Product product, ProductAttributeCombination combination, IList<SquareStockChange> pending)
     {
         if (IsStockGivenUp(link))
             return false;
@@ -252,7 +250,7 @@ public partial class SquareSyncService
     /// <summary>
     /// Queues a physical count to nop's current count (never below zero).
     /// </summary>
-    protected async System.Threading.Tasks.Task<bool> EnqueuePhysicalCountAsync(SquareLink link, Product product, ProductAttributeCombination combination)
+    protected async Task<bool> EnqueuePhysicalCountAsync(SquareLink link, Product product, ProductAttributeCombination combination)
     {
         var current = await _linkService.GetAvailableQuantityAsync(product, combination);
 

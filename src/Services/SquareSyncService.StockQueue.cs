@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         /// Pushes the unsynced stock changes to Square.
         /// </summary>
         /// <param name="settings">The resolved settings.</param>
-        /// <param name="eventPath">Whether this is an instant product-update response.</param>
+        /// <param name="eventPath">Whether this is the direct send of a store stock-change event.</param>
         /// <param name="result">A tally across both paths.</param>
         /// <param name="eventLinkId">The link that triggered the event flush, if any.</param>
         /// <returns>A task that represents the asynchronous operation.</returns>
@@ -43,10 +43,10 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             }
 
             var links = await _linkService.GetLinksByIdsAsync(rows.Select(row => row.LinkId).Distinct().ToList());
-            var linkByProductId = links.ToDictionary(link => link.Id);
+            var linksById = links.ToDictionary(link => link.Id);
 
             //changes on unlinked products are orphans, nothing to send them to
-            var orphans = rows.Where(row => !linkByProductId.ContainsKey(row.LinkId)).ToList();
+            var orphans = rows.Where(row => !linksById.ContainsKey(row.LinkId)).ToList();
             await _linkService.DeleteStockChangesAsync(orphans);
             rows = rows.Except(orphans).ToList();
 
@@ -75,16 +75,16 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             }
 
             //claimed groups are resent under their own key, oldest first
-            foreach (var orphanGroup in rows.Where(row => row.BatchKey != null)
+            foreach (var claimedGroup in rows.Where(row => row.BatchKey != null)
                 .GroupBy(row => row.BatchKey!).OrderBy(group => group.Min(row => row.Id)).ToList())
             {
                 await SendStockBatchAsync(
-                    settings, orphanGroup.ToList(), linkByProductId, false, true, result);
+                    settings, claimedGroup.ToList(), linksById, false, true, result);
             }
 
             //links with claimed groups still unsent hold back their fresh rows
             rows = await _linkService.GetUnsyncedStockChangesAsync();
-            linkByProductId = (await _linkService.GetLinksByIdsAsync(rows.Select(row => row.LinkId).Distinct().ToList())).ToDictionary(link => link.Id);
+            linksById = (await _linkService.GetLinksByIdsAsync(rows.Select(row => row.LinkId).Distinct().ToList())).ToDictionary(link => link.Id);
             var unresolved = rows.Where(row => row.BatchKey != null).Select(row => row.LinkId).ToHashSet();
 
             //unclaimed rows go out in chunks of links, oldest first; with a triggering link only its rows go
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                 }
 
                 await _linkService.UpdateStockChangesAsync(chunkRows);
-                await SendStockBatchAsync(settings, chunkRows, linkByProductId, eventPath, false, result);
+                await SendStockBatchAsync(settings, chunkRows, linksById, eventPath, false, result);
 
                 if (eventPath)
                 {

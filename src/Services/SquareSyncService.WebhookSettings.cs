@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services;
 
 public partial class SquareSyncService
 {
-    public async Task RegenerateWebhookSecretsAsync()
+    public async Task ClearWebhookSettingsAsync()
     {
         var settings = await LoadSettingsAsync();
         settings.WebhookSubscriptionId = string.Empty;
