@@ -64,12 +64,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <summary>
         /// Gets the icon class of the vendor menu node.
         /// </summary>
-        public static string MenuItemIconClass => "fas fa-cubes";
+        public static string VendorMenuItemIconClass => "fas fa-cubes";
 
         /// <summary>
         /// Gets the system name (and title) of the vendor menu node.
         /// </summary>
-        public static string MiscMenuItemSystemName => "MelveVo";
+        public static string VendorMenuItemSystemName => "MelveVo";
 
         /// <summary>
         /// Gets the permission that the admin menu items require.
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static string HistoryMessagePrefix => "[FNSQSYNC]";
 
         /// <summary>
-        /// Gets the Square item-variation attribute name that carries the nopCommerce combination ID.
+        /// Gets the name of the nopCommerce product attribute whose values are the Square variations of an imported item.
         /// </summary>
         public static string VariationAttributeName => "fnsq_nop";
 
@@ -222,7 +222,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static int MaxAttemptsPerRequest => 3;
 
         /// <summary>
-        /// Gets the cap on a single retry delay, in addition to the Retry-After / backoff wait.
+        /// Gets the cap on a single retry wait (the Retry-After or backoff delay).
         /// </summary>
         public static TimeSpan MaxRetryDelay => TimeSpan.FromSeconds(20);
 
@@ -322,7 +322,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static string ChangeTypePhysicalCount => "PHYSICAL_COUNT";
 
         /// <summary>
-        /// Gets the Square inventory change type used when receiving stock from a vendor.
+        /// Gets the Square inventory change type used to send a stock delta (a sale or a receipt).
         /// </summary>
         public static string ChangeTypeAdjustment => "ADJUSTMENT";
 
@@ -344,7 +344,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         /// <summary>
         /// Gets the webhook event types the plugin subscribes to.
         /// </summary>
-        public static string[] WebhookEventTypes => new[] { "inventory.count.updated", "catalog.version.updated" };
+        public static string[] WebhookEventTypes => new[] { WebhookEventInventory, WebhookEventCatalog };
 
         /// <summary>
         /// Gets the inventory webhook key.
@@ -421,7 +421,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static int InventoryChangesPerRequest => 100;
 
         /// <summary>
-        /// Gets the maximum number of count results written per inventory batch-create request.
+        /// Gets the page size (Limit) of an inventory count retrieval or catalog search response.
         /// </summary>
         public static int CountsPerRequest => 1000;
 
@@ -436,7 +436,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static int RetrieveIdsPerRequest => 1000;
 
         /// <summary>
-        /// Gets the maximum number of products exported or reconciled per manual run.
+        /// Gets the maximum number of products exported per initial sync chunk.
         /// </summary>
         public static int ExportProductsPerRun => 100;
 
@@ -466,7 +466,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static int MaxDescriptionLength => 4000;
 
         /// <summary>
-        /// Gets the maximum length of a product name when exporting to Square (item name plus SKUs).
+        /// Gets the maximum length of the name of a nopCommerce product created from a Square item.
         /// </summary>
         public static int MaxProductNameLength => 400;
 
@@ -476,7 +476,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static int PreviewSampleRows => 50;
 
         /// <summary>
-        /// Gets the maximum number of local links verified against Square per reconcile run.
+        /// Gets the number of local links read per page by the stock reconcile.
         /// </summary>
         public static int ReconcileLinksPerPage => 500;
 
@@ -521,12 +521,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static TimeSpan ManualRunWait => TimeSpan.FromSeconds(60);
 
         /// <summary>
-        /// Gets how long a V3 entity event handler waits for the sync lock before enqueuing and returning.
+        /// Gets how long an entity event handler waits for the sync lock before enqueuing and returning.
         /// </summary>
         public static TimeSpan EventLockWait => TimeSpan.FromSeconds(5);
 
         /// <summary>
-        /// Gets the HTTP timeout for the single API call a V3 entity event handler makes directly.
+        /// Gets the HTTP timeout for the single API call an entity event handler makes directly.
         /// </summary>
         public static TimeSpan EventRequestTimeout => TimeSpan.FromSeconds(10);
 
@@ -575,12 +575,12 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static CacheKey LocationsCacheKey => new CacheKey($"{CacheKeyPrefix}.locations") { CacheTime = 10 };
 
         /// <summary>
-        /// Gets the key for the cached Square catalog category names (admin page only).
+        /// Gets the key for the cached Square catalog category names.
         /// </summary>
         public static CacheKey CategoriesCacheKey => new CacheKey($"{CacheKeyPrefix}.categories") { CacheTime = 10 };
 
         /// <summary>
-        /// Gets the key for the cached cross-store Square catalog snapshot (admin page only).
+        /// Gets the key for the cached Square catalog items (the snapshot filtered per location).
         /// </summary>
         public static CacheKey SnapshotCacheKey => new CacheKey($"{CacheKeyPrefix}.snapshot") { CacheTime = 10 };
 
@@ -594,57 +594,57 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         #region Admin page attributes
 
         /// <summary>
-        /// Gets the prefix for ViewData keys that hide admin blocks per Square account.
+        /// Gets the prefix of the customer generic attribute keys that hide admin page blocks.
         /// </summary>
         public static string AdminPageAttributePrefix => "FNSquarePOSSync.HideBlock.";
 
         /// <summary>
-        /// Gets the ViewData key that hides the connection block.
+        /// Gets the generic attribute key that hides the connection block.
         /// </summary>
         public static string HideConnectionBlock => AdminPageAttributePrefix + "ConnectionBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the rules block.
+        /// Gets the generic attribute key that hides the rules block.
         /// </summary>
         public static string HideRulesBlock => AdminPageAttributePrefix + "RulesBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the initial sync block.
+        /// Gets the generic attribute key that hides the initial sync block.
         /// </summary>
         public static string HideInitialSyncBlock => AdminPageAttributePrefix + "InitialSyncBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the webhook block.
+        /// Gets the generic attribute key that hides the webhook block.
         /// </summary>
         public static string HideWebhookBlock => AdminPageAttributePrefix + "WebhookBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the tasks block.
+        /// Gets the generic attribute key that hides the tasks block.
         /// </summary>
         public static string HideTasksBlock => AdminPageAttributePrefix + "TasksBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the log block.
+        /// Gets the generic attribute key that hides the log block.
         /// </summary>
         public static string HideLogBlock => AdminPageAttributePrefix + "LogBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the license block.
+        /// Gets the generic attribute key that hides the license block.
         /// </summary>
         public static string HideLicenseBlock => AdminPageAttributePrefix + "LicenseBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the product capability block (product setting tab).
+        /// Gets the generic attribute key that hides the product capability block (product setting tab).
         /// </summary>
         public static string HideProductBlock => AdminPageAttributePrefix + "ProductBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the link search block (product setting tab).
+        /// Gets the generic attribute key that hides the link search block (product setting tab).
         /// </summary>
         public static string HideLinkSearchBlock => AdminPageAttributePrefix + "LinkSearchBlock";
 
         /// <summary>
-        /// Gets the ViewData key that hides the log search block (product setting tab).
+        /// Gets the generic attribute key that hides the log search block (product setting tab).
         /// </summary>
         public static string HideLogSearchBlock => AdminPageAttributePrefix + "LogSearchBlock";
 
@@ -665,7 +665,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
         public static class State
         {
             /// <summary>
-            /// Gets the key holding the initial sync status (idle, running, completed, failed, cancelled).
+            /// Gets the key holding the initial sync status (see InitialSyncStatus).
             /// </summary>
             public const string InitialSyncStatus = "InitialSyncStatus";
 
@@ -730,7 +730,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
             public const string LastInventoryPullUtc = "LastInventoryPullUtc";
 
             /// <summary>
-            /// Gets the key holding the watermark for the per-entry inventory recheck across all local rows.
+            /// Gets the key holding the UTC time of the last inventory poll, shown on the configuration page.
             /// </summary>
             public const string LastInventoryCheckUtc = "LastInventoryCheckUtc";
 
@@ -740,7 +740,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync
             public const string LastCatalogPullUtc = "LastCatalogPullUtc";
 
             /// <summary>
-            /// Gets the key holding the watermark for the per-entry catalog recheck across all local rows.
+            /// Gets the key holding the UTC time of the last catalog poll, shown on the configuration page.
             /// </summary>
             public const string LastCatalogCheckUtc = "LastCatalogCheckUtc";
 

@@ -41,15 +41,15 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Infrastructure
 
             var rootNode = eventMessage.RootMenuItem;
 
-            var companyNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == SquarePOSSyncDefaults.MiscMenuItemSystemName);
+            var companyNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == SquarePOSSyncDefaults.VendorMenuItemSystemName);
             if (companyNode is null)
             {
                 companyNode = new AdminMenuItem
                 {
                     Visible = true,
-                    SystemName = SquarePOSSyncDefaults.MiscMenuItemSystemName,
-                    Title = SquarePOSSyncDefaults.MiscMenuItemSystemName,
-                    IconClass = SquarePOSSyncDefaults.MenuItemIconClass,
+                    SystemName = SquarePOSSyncDefaults.VendorMenuItemSystemName,
+                    Title = SquarePOSSyncDefaults.VendorMenuItemSystemName,
+                    IconClass = SquarePOSSyncDefaults.VendorMenuItemIconClass,
                 };
                 rootNode.ChildNodes.Add(companyNode);
             }

@@ -221,7 +221,7 @@ public class SquareCatalogBuilder
     }
 
     /// <summary>
-    /// Gets the GTIN when it is a valid UPC-A, UPC-E or EAN-13 code
+    /// Gets the GTIN when it has 12 to 14 digits (UPC-A, EAN-13 or GTIN-14)
     /// </summary>
     public static string GetUpc(string gtin)
     {
@@ -600,7 +600,7 @@ public class SquareCatalogBuilder
         {
             var path = url?.Split('?', StringSplitOptions.None)[0].ToLowerInvariant() ?? string.Empty;
             mimeType = path.EndsWith(".png") ? "image/png" : path.EndsWith(".gif") ? "image/gif"
-                : path.EndsWith(".jpg") ? "image/jpeg" : "image/jpeg";
+                : "image/jpeg";
         }
 
         var seName = await _urlRecordService.GetActiveSlugAsync(product.Id, "Product", 0);

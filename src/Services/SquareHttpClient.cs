@@ -186,8 +186,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
                     : readError != null && result.StatusCode < 300 ? readError : $"HTTP {result.StatusCode} {reason}";
 
             var codes = result.Errors.Select(item => item.Code).ToList();
-            result.RateLimited = result.StatusCode == 429 || codes.Contains(SquarePOSSyncDefaults.RateLimitedCode);
-            result.ReauthorizationRequired = result.StatusCode == 401 ||
+            result.RateLimited = result.StatusCode == (int)HttpStatusCode.TooManyRequests || codes.Contains(SquarePOSSyncDefaults.RateLimitedCode);
+            result.ReauthorizationRequired = result.StatusCode == (int)HttpStatusCode.Unauthorized ||
                 codes.Any(code => SquarePOSSyncDefaults.TokenErrorCodes.Contains(code) || code == SquarePOSSyncDefaults.ScopeErrorCode);
             result.VersionConflict = codes.Any(code => SquarePOSSyncDefaults.VersionConflictCodes.Contains(code));
 

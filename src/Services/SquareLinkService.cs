@@ -240,8 +240,8 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Clears the price-dirty flags of all the links (used when sync-now resets
-        /// all the synced state)
+        /// Clears the price-dirty flags of all the links (used when no side is price master,
+        /// so the flags do not pile up)
         /// </summary>
         public virtual async Task ClearPriceDirtyAsync()
         {
@@ -347,12 +347,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Updates a link with the state used by the push-to-Square pass, leaving fields that may
-        /// have changed concurrently (using links stay, last inventory scan) untouched. The link is
-        /// re-read first: the push may run for longer than a couple of inventory re-scans, and
-        /// updating the stale entity would silently undo pull writes (notably increased baselines).
+        /// Updates a link with the stock state set by a stock pull or push, leaving the other fields
+        /// untouched. The link is re-read first: the pass may run for longer than a couple of inventory
+        /// re-scans, and updating the stale entity would silently undo writes made meanwhile.
         /// </summary>
-        /// <param name="link">The link carrying the new push state</param>
+        /// <param name="link">The link carrying the new stock state</param>
         public virtual async Task UpdateStockStateAsync(SquareLink link)
         {
             var current = await GetLinkByIdAsync(link.Id);
@@ -369,12 +368,11 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Updates a link with the state used by the push-to-Square pass, leaving fields that may
-        /// have changed concurrently (using links stay, last inventory scan) untouched. The link is
-        /// re-read first: the push may run for longer than a couple of inventory re-scans, and
-        /// updating the stale entity would silently undo pull writes (notably increased baselines).
+        /// Updates a link with the price state set by a price push or catalog pull (SKU, variation version,
+        /// synced price, price-dirty flag, attempts, last price sync, last error). The link is re-read first,
+        /// so that fields changed concurrently are kept.
         /// </summary>
-        /// <param name="link">The link carrying the new push state</param>
+        /// <param name="link">The link carrying the new price state</param>
         public virtual async Task UpdatePriceStateAsync(SquareLink link)
         {
             var current = await GetLinkByIdAsync(link.Id);
@@ -394,9 +392,10 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Updates a link with the state used by the pull-from-Square pass
+        /// Updates the active state, price-dirty flag, price attempts and last error of a link (used when
+        /// a link is deactivated, unlinked or relinked)
         /// </summary>
-        /// <param name="link">The link carrying the new Square state</param>
+        /// <param name="link">The link carrying the new state</param>
         public virtual async Task UpdateLinkStateAsync(SquareLink link)
         {
             var current = await GetLinkByIdAsync(link.Id);
@@ -495,7 +494,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         }
 
         /// <summary>
-        /// Deletes sent stock change entries
+        /// Deletes the given stock change entries
         /// </summary>
         /// <param name="changes">The stock changes</param>
         public virtual async Task DeleteStockChangesAsync(IList<SquareStockChange> changes)
@@ -551,7 +550,7 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
         /// <summary>
         /// Gets stock links with a paged mode: each page re-reads after the previous last ID
         /// and writes nothing, so walking the whole table in small pages cannot conflict with a
-        /// pull cycle removing links a migration has not visited yet
+        /// pull cycle removing links the reconcile has not visited yet
         /// </summary>
         /// <param name="afterLinkId">Last processed link ID (0 to start)</param>
         /// <param name="pageSize">Maximum rows per page</param>
@@ -619,9 +618,9 @@ namespace MelveVo.Plugin.Misc.SquarePOSSync.Services
             // Modifying the product price based on the attributes
             if (!string.IsNullOrEmpty(combination.AttributesXml))
             {
-                var pvav = await _productAttributeParser.ParseProductAttributeValuesAsync(combination.AttributesXml);
+                var attributeValues = await _productAttributeParser.ParseProductAttributeValuesAsync(combination.AttributesXml);
 
-                foreach (var value in pvav)
+                foreach (var value in attributeValues)
                 {
                     // Grouped attributes are contributed by their associated products, priced just
                     // like in ProductService.AdjustPrice (carrying no adjustment of their own)
