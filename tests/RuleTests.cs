@@ -11,7 +11,7 @@ using Xunit;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Tests;
 
 /// <summary>
-/// The rules the sync jobs rest on: coalescing of queued stock changes, SKU matching, minor units, given-up stock rows
+/// The rules the sync rests on: coalescing of queued stock changes, SKU matching, minor units, given-up stock rows
 /// and the webhook signature
 /// </summary>
 [Collection("Store")]

@@ -130,7 +130,7 @@ public sealed class StoreFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Saves the connection settings the sync jobs need: the token and the location, as "test connection" stores them.
+    /// Saves the connection settings the sync needs: the token and the location, as "test connection" stores them.
     /// </summary>
     public async Task ConnectAsync(Action<SquarePOSSyncSettings> change = null)
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace MelveVo.Plugin.Misc.SquarePOSSync.Tests;
 
 /// <summary>
-/// The sync jobs, each from its start against the Square stand-in: sync now and the scheduled task, store-side events,
+/// The sync operations, each from its start against the Square stand-in: sync now and the scheduled task, store-side events,
 /// preview, initial sync, export new / unlink all, and the per-link actions.
 /// </summary>
 [Collection("Store")]
