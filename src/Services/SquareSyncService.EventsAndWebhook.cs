@@ -180,23 +180,10 @@ public partial class SquareSyncService {
 
       // Collect all subscription ids pointing at this endpoint (paginated, at most 100 pages)
       // so the new subscription is created first and the old ones are deleted afterwards.
-      List<string> oldSubscriptionIds = new();
-      string cursor = null;
-      int pages = 0;
-      do {
-        SquareResponse<ListWebhookSubscriptionsResponse> list = await _httpClient.ListWebhookSubscriptionsAsync(cursor);
-        if (!list.IsSuccess) {
-          await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error,
-              "Failed to list the Square webhook subscriptions: " + list.Error,
-              details: list.FormatDetails());
-          return list.Error;
-        }
-
-        oldSubscriptionIds.AddRange((list.Data?.Subscriptions ?? new List<WebhookSubscription>())
-            .Where(subscription => subscription.NotificationUrl == url).Select(subscription => subscription.Id));
-        cursor = list.Data?.Cursor;
-        pages++;
-      } while (!string.IsNullOrEmpty(cursor) && pages < 100);
+      (List<string> oldSubscriptionIds, string listError) = await ListWebhookSubscriptionIdsAsync(subscription => subscription.NotificationUrl == url);
+      if (oldSubscriptionIds == null) {
+        return listError;
+      }
 
       SquareResponse<WebhookSubscriptionResponse> response = await CreateWebhookSubscriptionAsync(url);
       bool oldDeleted = false;
@@ -267,10 +254,9 @@ public partial class SquareSyncService {
       });
     }
 
-    // Deletes every subscription of this plug-in (by its name or this store's endpoint) except keepId.
-    // All pages are listed first (at most 100) so that deleting does not move the cursor.
-    protected virtual async Task DeleteSubscriptionsAsync(string keepId) {
-      string url = GetWebhookUrl();
+    // Lists the ids of the subscriptions that match, over all pages (at most 100); a failed page is logged
+    // and gives null ids with its error.
+    protected virtual async Task<(List<string> Ids, string Error)> ListWebhookSubscriptionIdsAsync(Func<WebhookSubscription, bool> match) {
       List<string> ids = new();
       string cursor = null;
       int pages = 0;
@@ -280,16 +266,26 @@ public partial class SquareSyncService {
           await _logService.LogAsync(SquareLogType.Webhook, SquareLogLevel.Error,
               "Failed to list the Square webhook subscriptions: " + list.Error,
               details: list.FormatDetails());
-          return;
+          return (null, list.Error);
         }
 
-        ids.AddRange((list.Data?.Subscriptions ?? new List<WebhookSubscription>())
-            .Where(subscription => subscription.Id != keepId
-                && (subscription.Name == SquarePOSSyncDefaults.WebhookSubscriptionName || subscription.NotificationUrl == url))
-            .Select(subscription => subscription.Id));
+        ids.AddRange((list.Data?.Subscriptions ?? new List<WebhookSubscription>()).Where(match).Select(subscription => subscription.Id));
         cursor = list.Data?.Cursor;
         pages++;
       } while (!string.IsNullOrEmpty(cursor) && pages < 100);
+
+      return (ids, null);
+    }
+
+    // Deletes every subscription of this plug-in (by its name or this store's endpoint) except keepId.
+    // All pages are listed first so that deleting does not move the cursor.
+    protected virtual async Task DeleteSubscriptionsAsync(string keepId) {
+      string url = GetWebhookUrl();
+      (List<string> ids, _) = await ListWebhookSubscriptionIdsAsync(subscription => subscription.Id != keepId
+          && (subscription.Name == SquarePOSSyncDefaults.WebhookSubscriptionName || subscription.NotificationUrl == url));
+      if (ids == null) {
+        return;
+      }
 
       foreach (string id in ids) {
         SquareResponse<SquareErrorResponse> response = await _httpClient.DeleteWebhookSubscriptionAsync(id);

@@ -141,6 +141,16 @@ public partial class SquareSyncService
             result.Errors.Add(connectionError);
             return result;
         }
+
+        return await RunLockedAsync(SquareLogType.Maintenance, " manual run failed: ", settings, result, action);
+    }
+
+    /// <summary>
+    /// Runs the action under the run lock, waiting at most the manual wait; a failure is logged under the source.
+    /// </summary>
+    protected async Task<SquareRunResult> RunLockedAsync(SquareLogType source, string failedText, SquarePOSSyncSettings settings,
+        SquareRunResult result, Func<SquarePOSSyncSettings, SquareRunResult, Task> action)
+    {
         if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
         {
             result.IsBusy = true;
@@ -156,10 +166,10 @@ public partial class SquareSyncService
         catch (Exception ex)
         {
             result.Errors.Add(ex.Message);
-            await _logService.LogAsync(SquareLogType.Maintenance, SquareLogLevel.Error, ex.Message, (ex as SquareSyncException)?.Details);
+            await _logService.LogAsync(source, SquareLogLevel.Error, ex.Message, (ex as SquareSyncException)?.Details);
 
             if (ex is not SquareSyncException)
-                await _logger.ErrorAsync(SquarePOSSyncDefaults.SystemName + " manual run failed: " + ex.Message, ex);
+                await _logger.ErrorAsync(SquarePOSSyncDefaults.SystemName + failedText + ex.Message, ex);
         }
         finally
         {

@@ -50,7 +50,7 @@ public partial class SquareSyncService
     }
 
     /// <summary>
-    /// Runs one pass with the given settings under the run lock, as RunManualAsync does; a failure is logged
+    /// Runs one pass with the given settings under the run lock (RunLockedAsync); a failure is logged
     /// under the source. The export counters the pass collects are added to the run result.
     /// </summary>
     protected async Task<SquareRunResult> ExecuteLockedRunPassAsync(SquareLogType source, SquarePOSSyncSettings settings,
@@ -65,31 +65,7 @@ public partial class SquareSyncService
             return result;
         }
 
-        if (!await _runLock.WaitAsync(SquarePOSSyncDefaults.ManualRunWait))
-        {
-            result.IsBusy = true;
-            return result;
-        }
-
-        _reentrant.Value = true;
-
-        try
-        {
-            await pass(settings, result);
-        }
-        catch (Exception ex)
-        {
-            result.Errors.Add(ex.Message);
-            await _logService.LogAsync(source, SquareLogLevel.Error, ex.Message, (ex as SquareSyncException)?.Details);
-
-            if (ex is not SquareSyncException)
-                await _logger.ErrorAsync(SquarePOSSyncDefaults.SystemName + " run pass failed: " + ex.Message, ex);
-        }
-        finally
-        {
-            _reentrant.Value = false;
-            _runLock.Release();
-        }
+        await RunLockedAsync(source, " run pass failed: ", settings, result, pass);
 
         foreach (var counter in counters)
         {
